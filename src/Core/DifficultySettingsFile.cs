@@ -32,7 +32,9 @@ namespace RENMETO.Core
                 if (string.IsNullOrEmpty(targetPath)) return;
                 var dir = Path.GetDirectoryName(targetPath);
                 Directory.CreateDirectory(dir);
-                var cfg = new ConfigNode("RENMETOSettings");
+                // The file's own node is updated, so the window's settings stored beside these
+                // keys survive a difficulty save.
+                var cfg = ReadNode(targetPath);
                 // Floats use the invariant culture to match the invariant parse in Load, so 2500.5
                 // is never written as "2500,5" under a comma-decimal locale.
                 cfg.SetValue("tileCount", tileCount.ToString(CultureInfo.InvariantCulture), true);
@@ -45,6 +47,14 @@ namespace RENMETO.Core
             {
                 Debug.Log("[RENMETO] settings file save fail " + e.Message);
             }
+        }
+
+        /// <summary>The RENMETOSettings node of the file, or a new one when there is none.</summary>
+        internal static ConfigNode ReadNode(string path)
+        {
+            var node = File.Exists(path) ? ConfigNode.Load(path) : null;
+            if (node == null) return new ConfigNode("RENMETOSettings");
+            return node.HasNode("RENMETOSettings") ? node.GetNode("RENMETOSettings") : node;
         }
 
         /// <summary>

@@ -589,4 +589,55 @@ namespace RENMETO.Core
             Instance = null;
         }
     }
+
+    [KSPAddon(KSPAddon.Startup.SpaceCentre, false)]
+    public class RENMETOSpaceCentre : MonoBehaviour
+    {
+        private void Start() { RENMETO.UI.CreditsPanel.EnsureAttribution(); }
+    }
+
+    [KSPAddon(KSPAddon.Startup.MainMenu, false)]
+    public class RENMETOMainMenu : MonoBehaviour
+    {
+        private void Start() { RENMETO.UI.CreditsPanel.EnsureAttribution(); }
+    }
+
+    /// <summary>
+    /// Persists across scenes once created. Every 1.5 s it writes the game's parameters to the file
+    /// when they differ beyond the tolerances, then forces a cache reload.
+    /// </summary>
+    [KSPAddon(KSPAddon.Startup.SpaceCentre, true)]
+    public class RENMETOSettingsWatcherSpaceCentre : MonoBehaviour
+    {
+        private void Awake() { DontDestroyOnLoad(this); }
+        private void Start() { StartCoroutine(Poll()); }
+
+        private IEnumerator Poll()
+        {
+            while (true) {
+                try {
+                    DifficultySettings cp = HighLogic.CurrentGame != null
+                        ? HighLogic.CurrentGame.Parameters.CustomParams<DifficultySettings>()
+                        : null;
+                    if (cp != null) {
+                        float ft, fd, fm;
+                        bool fe;
+                        bool saved = DifficultySettingsFile.Load(out ft, out fe, out fd, out fm);
+                        // The tolerances (0.01 for counts, 0.5 for distance) stop float noise from
+                        // causing repeated rewrites.
+                        bool differs = !saved
+                            || Math.Abs(cp.tileCount - ft) > 0.01f
+                            || cp.lodEnabled != fe
+                            || Math.Abs(cp.lodStartDistance - fd) > 0.5f
+                            || Math.Abs(cp.maxConcurrentLoads - fm) > 0.01f;
+                        if (differs) {
+                            DifficultySettingsFile.Save(cp.tileCount, cp.lodEnabled, cp.lodStartDistance, cp.maxConcurrentLoads);
+                        }
+                        DifficultySettings.ReloadFileCache();
+                    }
+                } catch { }
+                yield return new WaitForSeconds(1.5f);
+            }
+        }
+    }
 }

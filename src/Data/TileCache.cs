@@ -16,9 +16,6 @@ namespace RENMETO.Data
     //               swept of files older than 30 days.
     //   3. NETWORK  Overpass. The caller decides whether to even attempt this.
     // =====================================================================
-    [System.Serializable]
-    public class OverpassResponse { public List<OsmElement> elements; }
-
     public static class TileCache
     {
         // Suffix of the current on-disk format. Older files (_v2 and unsuffixed)

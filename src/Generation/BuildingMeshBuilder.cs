@@ -442,7 +442,7 @@ namespace RENMETO.Generation
                 outwardHint);
         }
 
-        static void AppendBox(BakedTileBatches acc, Material mat, Vector3 center, Vector3 size)
+        internal static void AppendBox(BakedTileBatches acc, Material mat, Vector3 center, Vector3 size)
         {
             // Every face uses UV (0,0), so the whole box samples one texel of the material.
             if (mat == null) return;
@@ -464,7 +464,7 @@ namespace RENMETO.Generation
             acc.Tri(mat, a, c, d, uv, uv, uv);
         }
 
-        static void AppendCylinder(BakedTileBatches acc, Material mat, Vector3 baseCenter, float radius, float height, int segments)
+        internal static void AppendCylinder(BakedTileBatches acc, Material mat, Vector3 baseCenter, float radius, float height, int segments)
         {
             if (mat == null || radius <= 0f || height <= 0f) return;
             if (segments < 5) segments = 5;

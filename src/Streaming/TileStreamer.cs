@@ -1341,7 +1341,7 @@ namespace RENMETO.Streaming
         /// <summary>
         /// Wraps into [-180, 180]. For example, 179 - (-179) = 358 gives -2.
         /// </summary>
-        private double LongitudeDelta(double lon, double center)
+        internal static double LongitudeDelta(double lon, double center)
         {
             double delta = lon - center;
             while (delta > 180) delta -= 360;
