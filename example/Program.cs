@@ -280,7 +280,7 @@ public sealed class KspStart
             foreach (var m in renderer.sharedMaterials.Where(m => m != null))
             {
                 text.AppendFormat(CultureInfo.InvariantCulture, " [{0} color ({1:F2}, {2:F2}, {3:F2})", m.shader != null ? m.shader.name : "?", m.color.r, m.color.g, m.color.b);
-                if (m.mainTexture != null) text.Append(" texture ").Append(m.mainTexture.name).Append(' ').Append(m.mainTexture.width).Append('x').Append(m.mainTexture.height);
+                if (m.mainTexture != null) text.Append(" texture ").Append(m.mainTexture.name).Append(string.IsNullOrEmpty(m.mainTexture.name) ? "" : " ").Append(m.mainTexture.width).Append('x').Append(m.mainTexture.height);
                 text.Append(']');
             }
         }
