@@ -63,6 +63,7 @@ public sealed class KspStart
         UnityEngine.Object.DontDestroyOnLoad(vesselObject);
         vessel = vesselObject.AddComponent<Vessel>();
         PlaceVessel(earth, 28.5320733, -80.66050991, 80);
+        vessel.solarFlux = 1360; // daylight at Earth's distance from the sun
         FlightGlobals.ActiveVessel = vessel;
 
         HighLogic.CurrentGame = new Game();
@@ -90,8 +91,11 @@ public sealed class KspStart
                 StandInEngine.Frame();
                 break;
             case "click":
+                // "click + 2" is the second "+"; a trailing number is part of the text when the
+                // last pass drew a control with the whole text ("click Beagle 2").
                 int match = 1;
-                if (words.Length > 2 && int.TryParse(words[words.Length - 1], out match))
+                bool whole = StandInGUI.LastPass.Any(r => r.Text != null && r.Text.Trim() == rest);
+                if (!whole && words.Length > 2 && int.TryParse(words[words.Length - 1], out match))
                     rest = rest.Substring(0, rest.Length - words[words.Length - 1].Length).Trim();
                 else match = 1;
                 StandInGUI.QueueClick(rest, match);
@@ -280,6 +284,9 @@ public sealed class KspStart
             foreach (var m in renderer.sharedMaterials.Where(m => m != null))
             {
                 text.AppendFormat(CultureInfo.InvariantCulture, " [{0} color ({1:F2}, {2:F2}, {3:F2})", m.shader != null ? m.shader.name : "?", m.color.r, m.color.g, m.color.b);
+                Color glow = m.GetColor("_EmissionColor");
+                if (glow.r + glow.g + glow.b > 0f) text.AppendFormat(CultureInfo.InvariantCulture, " emission ({0:F2}, {1:F2}, {2:F2})", glow.r, glow.g, glow.b);
+                if (m.HasProperty("_PlanetOpacity")) text.AppendFormat(CultureInfo.InvariantCulture, " opacity {0:F2}", m.GetFloat("_PlanetOpacity"));
                 if (m.mainTexture != null) text.Append(" texture ").Append(m.mainTexture.name).Append(string.IsNullOrEmpty(m.mainTexture.name) ? "" : " ").Append(m.mainTexture.width).Append('x').Append(m.mainTexture.height);
                 text.Append(']');
             }
