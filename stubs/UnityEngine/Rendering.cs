@@ -168,12 +168,6 @@ namespace UnityEngine
             return floats.TryGetValue(name, out f) ? f : 0f;
         }
 
-        /// <summary>The value set for name, rounded, or 0.</summary>
-        public int GetInt(string name)
-        {
-            return (int)System.Math.Round(GetFloat(name));
-        }
-
         /// <summary>The colour set for name ("_Color" is white until set), or clear.</summary>
         public Color GetColor(string name)
         {
@@ -197,11 +191,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword)
         {
             keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return keywords.Contains(keyword);
         }
     }
 
