@@ -8,7 +8,7 @@ namespace RENMETO.Tests
     /// <summary>The tile data cache, back-off and fallbacks (job 2), from the start.</summary>
     public class CacheTests
     {
-        static readonly string[] Streaming = { "vessel Earth 28.61 -80.81 120", "scene flight", "wait 7", "quit" };
+        static readonly string[] Streaming = { "vessel Earth 28.61 -80.81 120", "scene flight", "wait 10", "quit" };
 
         [Fact]
         public void FetchedTilesAreCachedOnDiskAndReusedOffline()

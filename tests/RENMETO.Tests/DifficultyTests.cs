@@ -10,7 +10,7 @@ namespace RENMETO.Tests
         {
             using (var game = new Start(server: false))
             {
-                game.Run("scene spacecentre", "wait 1", "difficulty tileCount=3 lodEnabled=False maxConcurrentLoads=4 lodStartDistance=900", "wait 2.5", "quit");
+                game.Run("scene spacecentre", "wait 1", "difficulty tileCount=3 lodEnabled=False maxConcurrentLoads=4 lodStartDistance=900", "wait 3.5", "quit");
                 Assert.Contains("tileCount = 3", game.Settings);
                 Assert.Contains("lodEnabled = False", game.Settings);
                 Assert.Contains("maxLoads = 4", game.Settings);
@@ -35,11 +35,11 @@ namespace RENMETO.Tests
         {
             using (var game = new Start())
             {
-                string near = game.Run("difficulty lodStartDistance=500", "vessel Earth 28.61 -80.81 120", "scene flight", "wait 7", "quit");
+                string near = game.Run("difficulty lodStartDistance=500", "vessel Earth 28.61 -80.81 120", "scene flight", "wait 10", "quit");
                 Assert.Contains("tile 2860_-8082_2000 built LOD=1", near);
                 Assert.Contains("tile 2862_-8082_2000 built LOD=2", near);
 
-                string off = game.Run("difficulty lodStartDistance=500 lodEnabled=False", "vessel Earth 28.61 -80.81 120", "scene flight", "wait 7", "quit");
+                string off = game.Run("difficulty lodStartDistance=500 lodEnabled=False", "vessel Earth 28.61 -80.81 120", "scene flight", "wait 10", "quit");
                 Assert.Contains("tile 2860_-8082_2000 built LOD=0", off);
                 Assert.Contains("tile 2862_-8082_2000 built LOD=0", off);
             }

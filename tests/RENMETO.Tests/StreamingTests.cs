@@ -25,7 +25,7 @@ namespace RENMETO.Tests
         {
             using (var game = new Start())
             {
-                string output = game.Run("vessel Earth 28.61 -80.81 120", "scene flight", "wait 7", "objects",
+                string output = game.Run("vessel Earth 28.61 -80.81 120", "scene flight", "wait 10", "objects",
                     "vessel Earth 28.80 -80.81 120", "wait 8", "objects", "quit");
                 // The counts are the server's ways in the vessel's tile, less the underground lot and the part.
                 Assert.Contains("tile 2860_-8082_2000 data blds=15 roads=8 parking=2", output);

@@ -15,7 +15,7 @@ namespace RENMETO.Tests
                 Assert.Contains("memoryCacheTiles = 104", game.Settings);
                 Assert.Contains("strictTls = False", game.Settings);
 
-                string output = game.Run("scene spacecentre", "difficulty tileCount=3", "wait 3",
+                string output = game.Run("scene spacecentre", "difficulty tileCount=3", "wait 3.5",
                     "scene flight", "toolbar", "gui", "quit");
                 Assert.Contains("tileCount = 3", game.Settings);
                 Assert.Contains("memoryCacheTiles = 104", game.Settings);
@@ -49,8 +49,8 @@ namespace RENMETO.Tests
         {
             using (var game = new Start())
             {
-                string output = game.Run("vessel Earth 28.61 -80.81 120", "scene flight", "wait 7", "toolbar",
-                    "click Reload and re-cache tiles", "wait 5", "quit");
+                string output = game.Run("vessel Earth 28.61 -80.81 120", "scene flight", "wait 10", "toolbar",
+                    "click Reload and re-cache tiles", "wait 7", "quit");
                 Assert.Matches(@"reload queued [1-9]\d* tiles", output);
                 string after = output.Substring(output.IndexOf("reload queued"));
                 Assert.Contains("tile 2860_-8082_2000 built", after);

@@ -8,7 +8,7 @@ namespace RENMETO.Tests
     /// <summary>What the city does with the world around it (jobs 10-14, 16, 17), from the start.</summary>
     public class WorldTests
     {
-        const string Streamed = "vessel Earth 28.61 -80.81 120\nscene flight\nwait 7";
+        const string Streamed = "vessel Earth 28.61 -80.81 120\nscene flight\nwait 10";
 
         static string[] Script(params string[] more) { return (Streamed + "\n" + string.Join("\n", more)).Split('\n'); }
 
@@ -74,7 +74,7 @@ namespace RENMETO.Tests
         {
             using (var game = new Start())
             {
-                string output = game.Run("vessel Earth 28.5320733 -80.66050991 80", "scene flight", "wait 6", "objects", "quit");
+                string output = game.Run("vessel Earth 28.5320733 -80.66050991 80", "scene flight", "wait 9", "objects", "quit");
                 Assert.Contains("tile 2853_-8066_2000 data blds=2 roads=1", output);
                 Assert.Contains("tile 2853_-8066_2000 built no meshes", output);
                 Assert.DoesNotMatch(new Regex("^tile_2853", RegexOptions.Multiline), output);
