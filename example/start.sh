@@ -1,12 +1,14 @@
 #!/usr/bin/env bash
 # The start: runs the web service stand-in and the start program together.
-# Usage: example/start.sh [game folder] [script]   (defaults: a new temporary folder, example/demo.txt)
+# Usage: example/start.sh [game folder] [script] [server options]
+#   (defaults: a new temporary folder, example/demo.txt, none; e.g. "--interpreter-status 429")
 set -euo pipefail
 cd "$(dirname "$0")/.."
 game=${1:-$(mktemp -d)}
 script=${2:-example/demo.txt}
+server_options=${3:-}
 dotnet build RENMETO.sln -v quiet -nologo >/dev/null
-dotnet stubs/Overpass/bin/Debug/net10.0/OverpassStandIn.dll --port 8790 >"$game.overpass.log" 2>&1 &
+dotnet stubs/Overpass/bin/Debug/net10.0/OverpassStandIn.dll --port 8790 $server_options >"$game.overpass.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 sleep 1
