@@ -13,19 +13,18 @@ public static class GameEvents
     public static EventVoid onGUIApplicationLauncherDestroyed = new EventVoid("onGUIApplicationLauncherDestroyed");
 }
 
-public class EventData<T1, T2>
+/// <summary>The handler list that both event types keep.</summary>
+public abstract class StandInEvent<TDelegate> where TDelegate : Delegate
 {
-    public delegate void OnEvent(T1 data0, T2 data1);
-
     private readonly string eventName;
-    private readonly List<OnEvent> handlers = new List<OnEvent>();
+    private readonly List<TDelegate> handlers = new List<TDelegate>();
 
-    public EventData(string eventName)
+    protected StandInEvent(string eventName)
     {
         this.eventName = eventName;
     }
 
-    public void Add(OnEvent evt)
+    public void Add(TDelegate evt)
     {
         if (evt != null)
         {
@@ -33,7 +32,7 @@ public class EventData<T1, T2>
         }
     }
 
-    public void Remove(OnEvent evt)
+    public void Remove(TDelegate evt)
     {
         handlers.Remove(evt);
     }
@@ -42,13 +41,13 @@ public class EventData<T1, T2>
     /// Calls every handler added (a copy of the list, so handlers may add or remove). A handler's
     /// exception is logged and the others still run.
     /// </summary>
-    public void Fire(T1 data0, T2 data1)
+    protected void FireEach(Action<TDelegate> call)
     {
-        foreach (OnEvent handler in handlers.ToArray())
+        foreach (TDelegate handler in handlers.ToArray())
         {
             try
             {
-                handler(data0, data1);
+                call(handler);
             }
             catch (Exception e)
             {
@@ -58,47 +57,26 @@ public class EventData<T1, T2>
     }
 }
 
-public class EventVoid
+public class EventData<T1, T2> : StandInEvent<EventData<T1, T2>.OnEvent>
+{
+    public delegate void OnEvent(T1 data0, T2 data1);
+
+    public EventData(string eventName) : base(eventName) { }
+
+    public void Fire(T1 data0, T2 data1)
+    {
+        FireEach(handler => handler(data0, data1));
+    }
+}
+
+public class EventVoid : StandInEvent<EventVoid.OnEvent>
 {
     public delegate void OnEvent();
 
-    private readonly string eventName;
-    private readonly List<OnEvent> handlers = new List<OnEvent>();
+    public EventVoid(string eventName) : base(eventName) { }
 
-    public EventVoid(string eventName)
-    {
-        this.eventName = eventName;
-    }
-
-    public void Add(OnEvent evt)
-    {
-        if (evt != null)
-        {
-            handlers.Add(evt);
-        }
-    }
-
-    public void Remove(OnEvent evt)
-    {
-        handlers.Remove(evt);
-    }
-
-    /// <summary>
-    /// Calls every handler added (a copy of the list, so handlers may add or remove). A handler's
-    /// exception is logged and the others still run.
-    /// </summary>
     public void Fire()
     {
-        foreach (OnEvent handler in handlers.ToArray())
-        {
-            try
-            {
-                handler();
-            }
-            catch (Exception e)
-            {
-                Debug.Log("[GameEvents] " + eventName + " handler threw " + e.GetType().Name + ": " + e.Message);
-            }
-        }
+        FireEach(handler => handler());
     }
 }
