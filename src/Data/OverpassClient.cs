@@ -194,9 +194,11 @@ namespace RENMETO.Data
 
         static ParsedTile ParseData(string raw, string tileId, double cLat, double cLon)
         {
-            // This check runs before format detection, so it applies to both JSON and XML
-            // payloads.
-            if (!string.IsNullOrEmpty(raw) && raw.IndexOf("\"remark\"", StringComparison.OrdinalIgnoreCase) >= 0)
+            // This check runs before format detection. Only Overpass's top-level JSON remark, which
+            // follows the elements array, counts; a remark tag on an element, in JSON or in the
+            // OSM map API's XML, does not.
+            int remarkAt = string.IsNullOrEmpty(raw) ? -1 : raw.LastIndexOf("\"remark\"", StringComparison.OrdinalIgnoreCase);
+            if (remarkAt >= 0 && remarkAt > raw.LastIndexOf(']') && !raw.TrimStart().StartsWith("<"))
             {
                 // Server-side query failure (runtime error / timeout) but HTTP 200; the payload has little/no elements, which would wrongly replace (wipe) previously-rendered detail. Drop it; keep original rendering.
                 Debug.LogWarning("[RENMETO] Overpass 返回 remark(服务端查询失败), 丢弃响应: " + tileId);
@@ -827,13 +829,15 @@ namespace RENMETO.Data
                 if (gen != requestGeneration) { if (ctx.callback != null) ctx.callback(null, null); yield break; }
                 yield return null;
             }
+            // Acquire a slot for the endpoint attempts before the spacing wait, so coroutines that
+            // pass the gate together stay within the limit; it is released right after the
+            // endpoint loop. A cancel during the wait has already reset the counter.
+            activeReqs++;
             // Example: if the last request ended 0.2s ago, this waits 0.3s. lastRequestEnd is set
             // only after an endpoint loop ends, so several waiting coroutines can pass together.
             float spacingLeft = 0.5f - (Time.realtimeSinceStartup - lastRequestEnd);
             if (spacingLeft > 0f) yield return new WaitForSeconds(spacingLeft);
             if (gen != requestGeneration) { if (ctx.callback != null) ctx.callback(null, null); yield break; }
-            // Acquire a slot for the endpoint attempts; it is released right after the endpoint loop.
-            activeReqs++;
 
             ctx.query = BuildQuery(minLat, minLon, maxLat, maxLon);
             string endpoint = GetUrl();

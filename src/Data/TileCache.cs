@@ -306,6 +306,12 @@ namespace RENMETO.Data
                 lock (memoryLock)
                 {
                     memory.Remove(tileId);
+                    LinkedListNode<string> node;
+                    if (memoryNodes.TryGetValue(tileId, out node))
+                    {
+                        memoryLru.Remove(node);
+                        memoryNodes.Remove(tileId);
+                    }
                 }
             }
             catch (Exception e) { Debug.Log("[RENMETO] cache invalidate fail " + e.Message); }
@@ -415,7 +421,8 @@ namespace RENMETO.Data
                 {
                     // Local write time, over every format, including _v2 and unsuffixed files.
                     // This is how old formats leave the disk.
-                    if ((DateTime.Now - file.LastWriteTime).TotalDays > 30) file.Delete();
+                    // A file that cannot be deleted is skipped so the rest are still swept.
+                    if ((DateTime.Now - file.LastWriteTime).TotalDays > 30) try { file.Delete(); } catch { }
                 }
             }
             catch { }

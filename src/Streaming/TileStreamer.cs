@@ -607,7 +607,11 @@ namespace RENMETO.Streaming
 
             yield return StartCoroutine(BuildTileMesh(ti));
 
-            if (ti.root == null)
+            // A tile unloaded, or left behind by disabled streaming, during the rebuild is not
+            // restored; its hidden old root is destroyed below.
+            TileInfo current;
+            bool tracked = streamingEnabled && tiles.TryGetValue(ti.id, out current) && current == ti;
+            if (ti.root == null && tracked)
             {
                 // Rebuild yielded nothing - restore old state so tile still renders.
                 ti.lodTier = oldTier;
@@ -856,11 +860,11 @@ namespace RENMETO.Streaming
             // the decrement is clamped.
             if (activeTileLoads < 0) activeTileLoads = 0;
             // A tile whose load bailed out still has reloadRequested set. It goes straight back
-            // into pendingTiles, and nextTry is reset so the backoff set by LoadTile does not
-            // apply.
-            if (streamingEnabled && ti.reloadRequested && !ti.loading && tiles.ContainsKey(ti.id) && !queuedTiles.Contains(ti.id))
+            // into pendingTiles unless LoadTile set a backoff; then UpdateStreaming queues it
+            // again once nextTry has passed.
+            if (streamingEnabled && ti.reloadRequested && !ti.loading && tiles.ContainsKey(ti.id) && !queuedTiles.Contains(ti.id)
+                && ti.nextTry <= Time.realtimeSinceStartup)
             {
-                ti.nextTry = 0f;
                 queuedTiles.Add(ti.id);
                 pendingTiles.Enqueue(ti);
             }
@@ -938,16 +942,14 @@ namespace RENMETO.Streaming
             }
             yield return StartCoroutine(BuildTileMesh(ti));
 
-            // If streaming was disabled while building, discard the partial tile
-            // so we don't spawn orphan objects.
+            // If streaming was disabled while building, discard the partial tile and the hidden
+            // old root, since the tile is no longer tracked, so we don't spawn orphan objects.
             if (!streamingEnabled)
             {
                 if (ti.root != null) { ReleaseTileIds(ti); DestroyRoot(ti.root); }
-                if (oldRoot != null) oldRoot.SetActive(oldRootWasActive);
+                if (oldRoot != null) DestroyRoot(oldRoot);
                 ti.root = null;
                 ti.loading = false;
-                if (stashedIds != null)
-                    foreach (long sid in stashedIds) ClaimBuildingId(ti, sid);
                 yield break;
             }
 
@@ -1126,6 +1128,9 @@ namespace RENMETO.Streaming
             if (buildings.Count < 2) return buildings;
             List<Tuple<BuildingData, double, double, double, double, double>> items =
                 new List<Tuple<BuildingData, double, double, double, double, double>>();
+            // Small bounding-box pad so shells differing by a metre or two still overlap.
+            const double latPad = 0.000035; // ~3.5m
+            const double lonPad = 0.000035;
             foreach (BuildingData b in buildings)
             {
                 if (b == null || b.footprint == null || b.footprint.Count < 3) continue;
@@ -1153,9 +1158,6 @@ namespace RENMETO.Streaming
                 }
                 area = Math.Abs(area);
 
-                // Small bounding-box pad so shells differing by a metre or two still overlap.
-                const double latPad = 0.000035; // ~3.5m
-                const double lonPad = 0.000035;
                 items.Add(new Tuple<BuildingData, double, double, double, double, double>(b, minLat - latPad, maxLat + latPad, minLon - lonPad, maxLon + lonPad, area));
             }
 
@@ -1193,11 +1195,12 @@ namespace RENMETO.Streaming
                         break;
                     }
 
-                    // Overlap area expressed as fraction of the smaller shell.
-                    double oLatMin = Math.Max(curr.Item2, other.Item2);
-                    double oLatMax = Math.Min(curr.Item3, other.Item3);
-                    double oLonMin = Math.Max(curr.Item4, other.Item4);
-                    double oLonMax = Math.Min(curr.Item5, other.Item5);
+                    // Overlap area expressed as fraction of the smaller shell, from the unpadded
+                    // boxes, so neighbours a few metres apart do not count as overlapping.
+                    double oLatMin = Math.Max(curr.Item2, other.Item2) + latPad;
+                    double oLatMax = Math.Min(curr.Item3, other.Item3) - latPad;
+                    double oLonMin = Math.Max(curr.Item4, other.Item4) + lonPad;
+                    double oLonMax = Math.Min(curr.Item5, other.Item5) - lonPad;
                     if (oLatMin >= oLatMax || oLonMin >= oLonMax) continue;
                     double overlapArea = (oLatMax - oLatMin) * (oLonMax - oLonMin);
                     double smaller = Math.Min(curr.Item6, other.Item6);
@@ -1441,8 +1444,9 @@ namespace RENMETO.Streaming
                 }
             }
 
-            // Source objects are destroyed only after every combined batch exists.
-            foreach (GameObject source in sources) UnityEngine.Object.Destroy(source);
+            // Source objects, with their meshes, are destroyed only after every combined batch
+            // exists.
+            foreach (GameObject source in sources) DestroyRoot(source);
         }
 
         /// <summary>Sets the layer on the object and all of its children.</summary>

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace RENMETO.Tests
@@ -50,10 +51,14 @@ namespace RENMETO.Tests
             using (var game = new Start())
             {
                 string output = game.Run("vessel Earth 28.61 -80.81 120", "scene flight", "wait 10", "toolbar",
-                    "click Reload and re-cache tiles", "wait 7", "quit");
+                    "click Reload and re-cache tiles", "wait 9", "quit");
                 Assert.Matches(@"reload queued [1-9]\d* tiles", output);
                 string after = output.Substring(output.IndexOf("reload queued"));
                 Assert.Contains("tile 2860_-8082_2000 built", after);
+                // A reloaded tile that comes back empty waits out its back-off before the next fetch.
+                var empty = Regex.Matches(after, @"tile (\S+) data blds=0 ").Select(m => m.Groups[1].Value).ToList();
+                Assert.NotEmpty(empty);
+                Assert.Equal(empty.Distinct().Count(), empty.Count);
             }
         }
     }
