@@ -286,6 +286,7 @@ public sealed class KspStart
                 text.AppendFormat(CultureInfo.InvariantCulture, " [{0} color ({1:F2}, {2:F2}, {3:F2})", m.shader != null ? m.shader.name : "?", m.color.r, m.color.g, m.color.b);
                 Color glow = m.GetColor("_EmissionColor");
                 if (glow.r + glow.g + glow.b > 0f) text.AppendFormat(CultureInfo.InvariantCulture, " emission ({0:F2}, {1:F2}, {2:F2})", glow.r, glow.g, glow.b);
+                if (m.GetTexture("_BumpMap") != null) text.Append(" normal map");
                 if (m.HasProperty("_PlanetOpacity")) text.AppendFormat(CultureInfo.InvariantCulture, " opacity {0:F2}", m.GetFloat("_PlanetOpacity"));
                 if (m.mainTexture != null) text.Append(" texture ").Append(m.mainTexture.name).Append(string.IsNullOrEmpty(m.mainTexture.name) ? "" : " ").Append(m.mainTexture.width).Append('x').Append(m.mainTexture.height);
                 text.Append(']');

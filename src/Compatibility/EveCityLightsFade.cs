@@ -63,8 +63,10 @@ namespace RENMETO.Compatibility
         // city-light shader. Stops at the first hit.
         private void FindMaterial(CelestialBody body)
         {
-            // Cleared first so a failed search leaves no stale material behind.
+            // Cleared first so a failed search leaves no stale material behind. lastApplied is
+            // reset so a newly found material gets the fade even at an unchanged altitude.
             cached = null;
+            lastApplied = -1f;
             PQS pqs = null;
             try { pqs = body.pqsController; } catch { }
             if (pqs == null) return;

@@ -41,7 +41,7 @@ public static class BuildingClassifier
                 h = 70f + scale * 90f;
             }
 
-            if (kind == BuildingKind.Residential && h > 12)
+            if (kind == BuildingKind.House && h > 12)
             {
                 h = 5f + scale * 4f;
             }

@@ -73,13 +73,16 @@ namespace RENMETO.Generation
 
             // The origin is the plain mean of the vertices, not the area centroid; malformed
             // points are skipped, and fewer than three valid ones reject the building.
-            double sumLon = 0, sumLat = 0;
+            double sumLon = 0, sumLat = 0, firstLon = double.NaN;
             int n = 0;
             foreach (var pt in bd.footprint)
             {
                 if (pt == null || pt.Length < 2) continue;
-                // Footprint points are stored latitude first, longitude second.
-                sumLat += pt[0]; sumLon += pt[1]; n++;
+                // Footprint points are stored latitude first, longitude second. Longitudes are
+                // summed as offsets from the first point, so a footprint across 180 degrees
+                // averages to its own side.
+                if (double.IsNaN(firstLon)) firstLon = pt[1];
+                sumLat += pt[0]; sumLon += firstLon + RENMETO.Streaming.TileStreamer.LongitudeDelta(pt[1], firstLon); n++;
             }
             if (n < 3) return false;
             double centerLon = sumLon / n;
@@ -496,7 +499,7 @@ namespace RENMETO.Generation
                 float ang = Mathf.PI * 2f * idx / segments;
                 var a = baseCenter + new Vector3(Mathf.Cos(ang) * radius, 0f, Mathf.Sin(ang) * radius);
                 var b = a + new Vector3(0f, height, 0f);
-                acc.Tri(mat, baseCenter, a, bottomPrev, uv, uv, uv);
+                acc.Tri(mat, baseCenter, bottomPrev, a, uv, uv, uv);
                 acc.Tri(mat, topC, b, topPrev, uv, uv, uv);
                 bottomPrev = a; topPrev = b;
             }

@@ -189,10 +189,10 @@ namespace RENMETO.Generation
 
             float f = Mathf.Clamp01(smoothedFade);
 
-            debugTimer += Time.deltaTime;
-            if (debugTimer > 5f)
+            // Real time, since ticks come about every half second rather than every frame.
+            if (Time.realtimeSinceStartup - debugTimer > 5f)
             {
-                debugTimer = 0f;
+                debugTimer = Time.realtimeSinceStartup;
                 Debug.Log("[RENMETO] city lights fade=" + f.ToString("F3") +
                           " target=" + target.ToString("F3") +
                           " flux=" + solarFlux.ToString("F0") +

@@ -60,10 +60,10 @@ namespace RENMETO.Generation
 
             string root = RootPath;
             if (string.IsNullOrEmpty(root)) return null;
-            // This is the folder directly above the Models root. Candidates are tried in this
-            // order, then the Models root, then the KSP folder, and the first existing file is
-            // returned as a full path.
-            string gameData = Path.GetDirectoryName(root);
+            // GameData is three folders above the Models root (Models, PluginData, RENMETO).
+            // Candidates are tried in this order, then the Models root, then the KSP folder, and
+            // the first existing file is returned as a full path.
+            string gameData = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(root)));
             string ksp = KSPUtil.ApplicationRootPath;
 
             List<string> candidates = new List<string>();
@@ -358,12 +358,12 @@ namespace RENMETO.Generation
                     : IndexFormat.UInt16;
                 meshNoNormals.vertices = verticesNoNormal;
                 meshNoNormals.uv = vuv.ToArray();
-                meshNoNormals.RecalculateNormals();
                 meshNoNormals.subMeshCount = materialOrder.Count;
                 for (int i = 0; i < materialOrder.Count; i++)
                 {
                     meshNoNormals.SetTriangles(groups[materialOrder[i]].ToArray(), i);
                 }
+                meshNoNormals.RecalculateNormals();
                 def = new ModelDef();
                 def.mesh = meshNoNormals;
                 def.mats = BuildMaterials(materialOrder);
@@ -437,14 +437,17 @@ namespace RENMETO.Generation
             Vector3[] normals = mesh.normals;
             for (int i = 0; i < normals.Length; i++) normals[i] = -normals[i];
             mesh.normals = normals;
-            int[] tris = mesh.triangles;
-            for (int i = 0; i < tris.Length; i += 3)
+            for (int s = 0; s < mesh.subMeshCount; s++)
             {
-                int t = tris[i];
-                tris[i] = tris[i + 2];
-                tris[i + 2] = t;
+                int[] tris = mesh.GetTriangles(s);
+                for (int i = 0; i < tris.Length; i += 3)
+                {
+                    int t = tris[i];
+                    tris[i] = tris[i + 2];
+                    tris[i + 2] = t;
+                }
+                mesh.SetTriangles(tris, s);
             }
-            mesh.triangles = tris;
         }
 
         // Drops cached models so the next spawn reloads them from disk.

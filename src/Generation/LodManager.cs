@@ -60,7 +60,6 @@ namespace RENMETO.Generation
             {
                 try { Destroy(farMesh); }
                 catch { }
-                farMesh = null;
             }
             // mid or hero may hold the same mesh as far, so the identity checks keep one mesh from
             // being destroyed twice.
@@ -68,14 +67,16 @@ namespace RENMETO.Generation
             {
                 try { Destroy(midMesh); }
                 catch { }
-                midMesh = null;
             }
             if (heroMesh != null && heroMesh != midMesh && heroMesh != farMesh)
             {
                 try { Destroy(heroMesh); }
                 catch { }
-                heroMesh = null;
             }
+            // Cleared only after all three checks, which compare against the originals.
+            farMesh = null;
+            midMesh = null;
+            heroMesh = null;
         }
     }
 

@@ -794,7 +794,7 @@ namespace RENMETO.Generation
                         if (ly == 1) cell *= 0.96f;
                         if (ly == 2) cell = Color.Lerp(cell, Color.white, 0.04f);
                         // About 12% of tiles are tinted warmer and 8% darker, chosen per tile.
-                        float v = Hash01(x >> 4, course, seed + 31);
+                        float v = Hash01((x + row) >> 4, course, seed + 31);
                         if (v > 0.88f) cell = Color.Lerp(cell, new Color(0.55f, 0.32f, 0.22f), 0.18f);
                         else if (v < 0.08f) cell = Color.Lerp(cell, Color.black, 0.10f);
                     }
@@ -884,6 +884,9 @@ namespace RENMETO.Generation
                 if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", 0f);
             }
             wallMats[key] = mat;
+            // A new textured wall takes the current night wash at once; SetNightWash only runs
+            // again when the fade moves.
+            if (textured && washFade >= 0f) { float fade = washFade; washFade = -1f; SetNightWash(fade); }
             return mat;
         }
 

@@ -74,6 +74,7 @@ namespace RENMETO.Streaming
                     tex = DownloadHandlerTexture.GetContent(www);
                 }
                 else Debug.Log("[RENMETO] www tex fail " + www.error);
+                www.Dispose();
             }
             else
             {
@@ -95,7 +96,8 @@ namespace RENMETO.Streaming
         {
             if (material == null || tex == null) return;
             material.mainTexture = tex;
-            try { if (material.HasProperty("_BumpMap")) material.SetTexture("_BumpMap", tex); } catch {}
+            // A colour texture is no normal map; the slot is cleared so no earlier map is left.
+            try { if (material.HasProperty("_BumpMap")) material.SetTexture("_BumpMap", null); } catch {}
         }
     }
 }

@@ -104,6 +104,12 @@ namespace UnityEngine
             subMeshes[submesh] = (int[])triangles.Clone();
         }
 
+        /// <summary>A copy of one triangle list.</summary>
+        public int[] GetTriangles(int submesh)
+        {
+            return (int[])subMeshes[submesh].Clone();
+        }
+
         public void GetVertices(List<Vector3> vertices)
         {
             vertices.Clear();

@@ -108,10 +108,12 @@ namespace RENMETO.Tests
             Assert.Equal("skyscraper", OsmTags.ClassifyBuilding(Tags("building", "yes"), 60f));
             Assert.Equal("house", OsmTags.ClassifyBuilding(Tags("building", "yes"), 6f));
 
-            var untagged = new BuildingData { id = 12345, height = 30, tags = Tags("building", "apartments") };
-            Assert.Equal(5f + 0.45f * 4f, BuildingClassifier.HeightFor(untagged, BuildingKind.Residential), 3);
-            var tagged = new BuildingData { id = 12345, height = 30, tags = Tags("building", "apartments", "height", "30") };
-            Assert.Equal(30f, BuildingClassifier.HeightFor(tagged, BuildingKind.Residential), 3);
+            var untagged = new BuildingData { id = 12345, height = 30, tags = Tags("building", "house") };
+            Assert.Equal(5f + 0.45f * 4f, BuildingClassifier.HeightFor(untagged, BuildingKind.House), 3);
+            var tagged = new BuildingData { id = 12345, height = 30, tags = Tags("building", "house", "height", "30") };
+            Assert.Equal(30f, BuildingClassifier.HeightFor(tagged, BuildingKind.House), 3);
+            var apartments = new BuildingData { id = 12345, height = 16, tags = Tags("building", "apartments") };
+            Assert.Equal(16f, BuildingClassifier.HeightFor(apartments, BuildingKind.Residential), 3);
         }
 
         [Fact]
@@ -160,6 +162,31 @@ namespace RENMETO.Tests
             float Near(Vector3 p) { return vertices.Min(v => new Vector2(v.x - p.x, v.z - p.z).magnitude); }
             Assert.True(Near(nw) < 3f, "north-west corner off by " + Near(nw));
             Assert.True(Near(ne) > 20f, "a corner stands north-east");
+        }
+
+        [Fact]
+        public void AnObjFromAGameDataPathGetsNormalsAndKeepsOneSubmeshPerMaterialWhenFlipped()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "GameData/MyModels"));
+            File.WriteAllText(Path.Combine(root, "GameData/MyModels/b2.obj"),
+                "v 0 0 0\nv 1 0 0\nv 1 0 1\nv 0 0 1\nusemtl trim\nf 1 2 3\nusemtl glass\nf 1 3 4\n");
+            File.WriteAllText(Path.Combine(root, "GameData/MyModels/model.cfg"), "flipNormals = true\n");
+            RenmetoConfig.SetModelOverride("beagle2", "MyModels/b2.obj");
+            ExternalModels.ClearCache();
+            try
+            {
+                GameObject spawned;
+                Assert.True(ExternalModels.TrySpawn("beagle2", new GameObject("parent").transform, Vector3.zero, Quaternion.identity, 1f, out spawned));
+                Mesh mesh = spawned.GetComponent<MeshFilter>().sharedMesh;
+                Assert.Equal(2, mesh.subMeshCount);
+                Assert.Equal(3, mesh.GetTriangles(1).Length);
+                Assert.All(mesh.normals, n => Assert.Equal(1f, n.y, 3));
+            }
+            finally
+            {
+                RenmetoConfig.SetModelOverride("beagle2", null);
+                ExternalModels.ClearCache();
+            }
         }
 
         [Fact]

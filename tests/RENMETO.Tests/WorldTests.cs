@@ -21,6 +21,10 @@ namespace RENMETO.Tests
                 int night = output.IndexOf("> flux 20");
                 Assert.DoesNotContain("emission", output.Substring(0, night));
                 Assert.Matches(@"baked_\d+ at .*emission \(0\.[1-9]", output.Substring(night));
+
+                // A city built after nightfall lights its windows too.
+                output = game.Run("vessel Earth 28.61 -80.81 120", "flux 20", "scene flight", "wait 10", "objects", "quit");
+                Assert.Matches(@"baked_\d+ at .*emission \((0\.[1-9]|1\.)", output);
             }
         }
 
@@ -46,6 +50,7 @@ namespace RENMETO.Tests
                     "iVBORw0KGgoAAAANSUhEUgAAAAMAAAACCAIAAAASFvFNAAAAEElEQVR4nGM4kWIEQQxwFgBVoAg1rtvKGQAAAABJRU5ErkJggg=="));
                 string output = game.Run(Script("objects", "quit"));
                 Assert.Matches(@"baked_\d+ at .* texture 3x2\]", output);
+                Assert.DoesNotContain("normal map", output);
 
                 File.WriteAllText(game.PluginData("settings.cfg"), "RENMETOSettings\n{\n\ttexturePack = False\n}\n");
                 output = game.Run(Script("objects", "quit"));
