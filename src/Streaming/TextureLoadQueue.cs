@@ -13,7 +13,7 @@ namespace RENMETO.Streaming
         public static TextureLoadQueue Instance;
         private Queue<Action> pending = new Queue<Action>();
         private bool running;
-        private int maxPerFrame = 2;
+        private int framesBetweenActions = 2;
 
         void Awake() { Instance = this; }
 
@@ -43,9 +43,9 @@ namespace RENMETO.Streaming
                 if (a == null) break;
                 // A throwing action is logged and the queue carries on.
                 try { a(); } catch(Exception ex) { Debug.Log("[RENMETO] tex queue err " + ex.Message); }
-                // Waits maxPerFrame frames before the next action, so at most one start every 2
+                // Waits framesBetweenActions frames before the next action, so at most one start every 2
                 // frames.
-                for (int i = 0; i < maxPerFrame; i++) yield return null;
+                for (int i = 0; i < framesBetweenActions; i++) yield return null;
             }
             running = false;
         }
@@ -53,19 +53,19 @@ namespace RENMETO.Streaming
         IEnumerator LoadViaKSPTextureLoader(string path, Action<Texture2D> done)
         {
             Texture2D tex = null;
-            bool usedKSPTexLoader = false;
+            bool kspTexLoaderFound = false;
             try
             {
                 var type = Type.GetType("KSPTextureLoader.TextureLoader, KSPTextureLoader");
                 if (type != null && type.GetMethod("LoadTextureAsync") != null)
                 {
-                    usedKSPTexLoader = true;
+                    kspTexLoaderFound = true;
                     Debug.Log("[RENMETO] using KSPTextureLoader for " + path);
                 }
             }
             catch {}
 
-            if (!usedKSPTexLoader)
+            if (!kspTexLoaderFound)
             {
                 UnityWebRequest www = UnityWebRequestTexture.GetTexture("file://" + path);
                 yield return www.SendWebRequest();

@@ -30,7 +30,7 @@ namespace RENMETO.Streaming
         private bool streamingEnabled = true;
         private const int MaxBuildingsPerTile = 2200;
         private const int DetailedBuildingsPerTile = 400;
-        private const int MaxRoadsPerTile = 900;
+        private const int MidBuildingsPerTile = 900;
         private const int MaxParkingLotsPerTile = 250;
         private const int LODNear = 0;
         private const int LODMid = 1;
@@ -226,11 +226,9 @@ namespace RENMETO.Streaming
             // Ignore calls within 300 m of the last centre for 5 seconds.
             if (hasCenter)
             {
-                double dLat = Math.Abs(lat - this.lastCenterLat);
-                double dLon = Math.Abs(lon - this.lastCenterLon);
-                double nMeters = CoordinateConverter.HaversineDist(
+                double movedMeters = CoordinateConverter.HaversineDist(
                     this.lastCenterLat, this.lastCenterLon, lat, lon);
-                if (nMeters < 300.0 && (Time.realtimeSinceStartup - lastStreamingCall) < 5f)
+                if (movedMeters < 300.0 && (Time.realtimeSinceStartup - lastStreamingCall) < 5f)
                     return;
             }
             this.lastCenterLat = lat;
@@ -372,14 +370,14 @@ namespace RENMETO.Streaming
             // Tiles are unloaded beyond 1.25 × load distance plus one tile width. With 5 tiles,
             // 6000 m × 1.25 + 2000 m = 9500 m, leaving a margin so edge tiles do not load and
             // unload repeatedly.
-            double loadDist = GetLoadDistance() * 1.25 + tileHalf * 2;
+            double unloadDist = GetLoadDistance() * 1.25 + tileHalf * 2;
             List<KeyValuePair<string, double>> unloading = new List<KeyValuePair<string, double>>();
             foreach (KeyValuePair<string, TileInfo> kv in tiles)
             {
                 // Entries without a root, or still loading, are left in the dictionary.
                 if (kv.Value.root == null || kv.Value.loading) continue;
                 double d = CoordinateConverter.HaversineDist(centerLat, centerLon, kv.Value.lat, kv.Value.lon);
-                if (d > loadDist) unloading.Add(new KeyValuePair<string, double>(kv.Key, d));
+                if (d > unloadDist) unloading.Add(new KeyValuePair<string, double>(kv.Key, d));
             }
             // Farthest first, so the per-check cap removes the most distant tiles.
             unloading.Sort(delegate(KeyValuePair<string, double> x, KeyValuePair<string, double> y)
@@ -475,7 +473,7 @@ namespace RENMETO.Streaming
         /// other value.
         /// </summary>
         private int GetMaxPerTile(int lodTier)
-            => lodTier == 1 ? MaxRoadsPerTile : (lodTier == 2 ? 350 : MaxBuildingsPerTile);
+            => lodTier == LODMid ? MidBuildingsPerTile : (lodTier == LODFar ? 350 : MaxBuildingsPerTile);
 
         // Only rebuilds the tiles whose LOD tier actually crossed a transition boundary:
         // compute each tile's target tier and enqueue the few that need to change into
@@ -640,10 +638,10 @@ namespace RENMETO.Streaming
             int tileGrid = GetTileGrid();
             // Tile size in degrees: latitude from metres-per-degree, longitude scaled
             // for the centre latitude.
-            double tilePixelSize = tileHalf * 2.0;
-            double tileDeg = tilePixelSize                    / CoordinateConverter.LatitudeMetersPerDegree;
+            double tileSizeMeters = tileHalf * 2.0;
+            double tileDeg = tileSizeMeters / CoordinateConverter.LatitudeMetersPerDegree;
             // Every row uses the longitude spacing at the centre latitude.
-            double tileDegLon = tilePixelSize                 / CoordinateConverter.LongitudeMetersPerDegree(centerLat);
+            double tileDegLon = tileSizeMeters / CoordinateConverter.LongitudeMetersPerDegree(centerLat);
             double baseLat = (Math.Floor(centerLat / tileDeg) + 0.5) * tileDeg;
             double baseLon = (Math.Floor(centerLon / tileDegLon) + 0.5) * tileDegLon;
             List<TileInfo> newTiles = new List<TileInfo>();
@@ -1403,15 +1401,15 @@ namespace RENMETO.Streaming
                     CombineInstance ci = new CombineInstance();
                     ci.mesh = mesh;
                     // Walk up the parent chain to compute a local matrix relative to root.
-                    Matrix4x4 raw = Matrix4x4.identity;
+                    Matrix4x4 localMatrix = Matrix4x4.identity;
                     Transform t = filter.transform;
                     while (t != null && t != root.transform)
                     {
-                        raw = Matrix4x4.TRS(t.localPosition, t.localRotation, t.localScale) * raw;
+                        localMatrix = Matrix4x4.TRS(t.localPosition, t.localRotation, t.localScale) * localMatrix;
                         t = t.parent;
                         if (t == null) break;
                     }
-                    ci.transform = raw;
+                    ci.transform = localMatrix;
                     batch.items.Add(ci);
                     batch.vertices += mesh.vertexCount;
                     hadMesh = true;
@@ -1593,10 +1591,10 @@ namespace RENMETO.Streaming
 
             int lodCap = GetMaxPerTile(lodTier);
             // lodTier 0 = Near, 1 = Mid, 2 = Far
-            bool nearRoads = (lodTier == 0);
-            bool buildParking = (lodTier == 0);
-            bool detailedBuildings = (lodTier == 0);
-            bool expensiveBuildingDetails = (lodTier == 0);
+            bool nearRoads = (lodTier == LODNear);
+            bool buildParking = (lodTier == LODNear);
+            bool detailedBuildings = (lodTier == LODNear);
+            bool expensiveBuildingDetails = (lodTier == LODNear);
 
             CelestialBody body = null;
             try { body = FlightGlobals.GetHomeBody(); } catch { }
