@@ -226,16 +226,16 @@ namespace RENMETO.Data
         // Roof color for pitched roofs
         public static Color RoofColorFor(string type)
         {
-            float jitter = 0f;
+            float roll = 0f;
             // A draw between 0 and 1 is taken for every type. For house and residential it picks
             // about 40% first colour, 30% second, 30% third.
-            lock (rngLock) { jitter = (float)rng.NextDouble(); }
+            lock (rngLock) { roll = (float)rng.NextDouble(); }
             switch (type)
             {
                 case "house":
                 case "residential":
-                    if (jitter < 0.4f) return new Color(0.55f, 0.28f, 0.18f);
-                    if (jitter < 0.7f) return new Color(0.42f, 0.36f, 0.32f);
+                    if (roll < 0.4f) return new Color(0.55f, 0.28f, 0.18f);
+                    if (roll < 0.7f) return new Color(0.42f, 0.36f, 0.32f);
                     return new Color(0.35f, 0.33f, 0.33f);
                 case "industrial":
                     return new Color(0.38f, 0.38f, 0.4f);

@@ -603,9 +603,9 @@ namespace RENMETO.Data
                         // Empty entries are removed, so an empty list or a trailing comma adds
                         // nothing.
                         string[] parts = slist.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (string pxx in parts)
+                        foreach (string part in parts)
                         {
-                            long v; if (long.TryParse(pxx.Trim(), out v)) el.nodes.Add(v);
+                            long v; if (long.TryParse(part.Trim(), out v)) el.nodes.Add(v);
                         }
                     }
                 }
@@ -721,7 +721,7 @@ namespace RENMETO.Data
         /// Reference holders written by callbacks and read after the yield.
         /// </summary>
         class ParseHolder { public ParsedTile pt; }
-        class PendingRequest { public UnityWebRequest tmp; public bool finished; }
+        class PendingRequest { public UnityWebRequest request; public bool finished; }
         class FallbackState { public Action<string, ParsedTile> callback; public bool osmSuccess; }
 
         // Fallback to the OpenStreetMap full map API: one bbox returns every node/way, including buildings, roads, amenities, vegetation, and other map metadata.
@@ -747,9 +747,9 @@ namespace RENMETO.Data
             // Bodies shorter than 20 characters, or containing an error element, are dropped the
             // same way.
             if (string.IsNullOrEmpty(raw) || raw.Length < 20 || raw.IndexOf("<error", StringComparison.OrdinalIgnoreCase) >= 0) yield break;
-            var ctx2 = new ParseHolder(); ctx2.pt = null;
-            yield return ParseBackground(raw, tileId, centerLat, centerLon, p => ctx2.pt = p, generation);
-            ParsedTile pt = ctx2.pt;
+            var osmParse = new ParseHolder(); osmParse.pt = null;
+            yield return ParseBackground(raw, tileId, centerLat, centerLon, p => osmParse.pt = p, generation);
+            ParsedTile pt = osmParse.pt;
             if (generation != requestGeneration || pt == null) yield break;
             bool hasContent = pt.buildings.Count > 0 || pt.roads.Count > 0 || pt.parkingLots.Count > 0;
             // Only results with content are cached. An empty area is still reported, with raw
@@ -784,10 +784,10 @@ namespace RENMETO.Data
                 string cachedRaw;
                 if (TileCache.TryGet(tileId, out cachedRaw))
                 {
-                    var ctxC = new ParseHolder(); ctxC.pt = null;
-                    yield return ParseBackground(cachedRaw, tileId, centerLat, centerLon, p => ctxC.pt = p, gen);
+                    var cachedParse = new ParseHolder(); cachedParse.pt = null;
+                    yield return ParseBackground(cachedRaw, tileId, centerLat, centerLon, p => cachedParse.pt = p, gen);
                     if (gen != requestGeneration) yield break;
-                    if (ctx.callback != null) ctx.callback(cachedRaw, ctxC.pt);
+                    if (ctx.callback != null) ctx.callback(cachedRaw, cachedParse.pt);
                     yield break;
                 }
             }
@@ -804,14 +804,14 @@ namespace RENMETO.Data
             if (now < offlineUntil)
             {
                 // Try the OSM map API instead, then fall back to the stale cache.
-                var ctxF = new FallbackState(); ctxF.callback = ctx.callback;
-                ctxF.osmSuccess = false;
-                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { ctxF.osmSuccess = osmParsed != null; if (ctxF.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
+                var fallback = new FallbackState(); fallback.callback = ctx.callback;
+                fallback.osmSuccess = false;
+                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { fallback.osmSuccess = osmParsed != null; if (fallback.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
                 if (gen != requestGeneration) yield break;
                 // An OSM success lifts the global pause and resets the failure count, so following
                 // tiles try Overpass again.
-                if (ctxF.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
-                else yield return UseStaleCache(tileId, centerLat, centerLon, ctxF.callback, gen);
+                if (fallback.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
+                else yield return UseStaleCache(tileId, centerLat, centerLon, fallback.callback, gen);
                 yield break;
             }
             // Concurrency gate: wait for a free slot, then keep at least 0.5s between requests.
@@ -840,9 +840,8 @@ namespace RENMETO.Data
             if (gen != requestGeneration) { if (ctx.callback != null) ctx.callback(null, null); yield break; }
 
             ctx.query = BuildQuery(minLat, minLon, maxLat, maxLon);
-            string endpoint = GetUrl();
             UnityWebRequest req = null;
-            string usedUrl = endpoint;
+            string usedUrl = GetUrl();
             // Each tile starts at the next endpoint in turn; with three endpoints successive tiles
             // start at 0, 1, 2, 0.
             int startIdx = (nextEndpoint++) % endpointUrls.Length;
@@ -856,10 +855,10 @@ namespace RENMETO.Data
                 // Skip endpoints that are still cooling down after a failure.
                 float cooldownUntil;
                 if (endpointFailUntil.TryGetValue(usedUrl, out cooldownUntil) && Time.realtimeSinceStartup < cooldownUntil) { endpointAttempt++; continue; }
-                wait.finished = false; wait.tmp = null;
-                yield return ctx.SendQuery(usedUrl, r => { wait.tmp = r; wait.finished = true; });
+                wait.finished = false; wait.request = null;
+                yield return ctx.SendQuery(usedUrl, r => { wait.request = r; wait.finished = true; });
                 while (!wait.finished) yield return null;
-                req = wait.tmp;
+                req = wait.request;
                 if (gen != requestGeneration) { try { if (req != null) req.Dispose(); } catch { } req = null; break; }
                 // A success clears that endpoint's cooldown.
                 if (req != null && !req.isNetworkError && !req.isHttpError) { endpointFailUntil.Remove(usedUrl); break; } // success
@@ -885,16 +884,16 @@ namespace RENMETO.Data
             // this path.
             if (req == null)
             {
-                var ctxB = new FallbackState(); ctxB.callback = ctx.callback;
+                var fallback = new FallbackState(); fallback.callback = ctx.callback;
                 // The tile waits 60-80s with jitter, and all new requests pause for 30s.
                 failUntil[tileId] = now2 + 60f + UnityEngine.Random.Range(0f, 20f);
                 offlineUntil = now2 + 30f;
                 if (now2 - lastErrorLog > 20f) { lastErrorLog = now2; Debug.LogWarning("[RENMETO] no Overpass endpoint completed tile " + tileId + " (" + lastEndpointError + "); using cache"); }
-                ctxB.osmSuccess = false;
-                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { ctxB.osmSuccess = osmParsed != null; if (ctxB.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
+                fallback.osmSuccess = false;
+                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { fallback.osmSuccess = osmParsed != null; if (fallback.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
                 if (gen != requestGeneration) yield break;
-                if (ctxB.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
-                else yield return UseStaleCache(tileId, centerLat, centerLon, ctxB.callback, gen);
+                if (fallback.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
+                else yield return UseStaleCache(tileId, centerLat, centerLon, fallback.callback, gen);
                 yield break;
             }
             if (req.isNetworkError || req.isHttpError)
@@ -936,12 +935,12 @@ namespace RENMETO.Data
                 }
                 // Request already failed - dispose it right now so its 1-2 MB downloadHandler buffer doesn't linger until the next build arrives.
                 try { req.Dispose(); } catch { }
-                var ctxD = new FallbackState(); ctxD.callback = ctx.callback;
-                ctxD.osmSuccess = false;
-                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { ctxD.osmSuccess = osmParsed != null; if (ctxD.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
+                var fallback = new FallbackState(); fallback.callback = ctx.callback;
+                fallback.osmSuccess = false;
+                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { fallback.osmSuccess = osmParsed != null; if (fallback.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
                 if (gen != requestGeneration) yield break;
-                if (ctxD.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
-                else yield return UseStaleCache(tileId, centerLat, centerLon, ctxD.callback, gen);
+                if (fallback.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
+                else yield return UseStaleCache(tileId, centerLat, centerLon, fallback.callback, gen);
                 yield break;
             }
             // A success lowers the count by one rather than resetting it. After 5 failures, two
@@ -954,13 +953,13 @@ namespace RENMETO.Data
             // and the tile waits 60s with no jitter.
             if (string.IsNullOrEmpty(json) || json.Length < 20)
             {
-                var ctxE = new FallbackState(); ctxE.callback = ctx.callback;
+                var fallback = new FallbackState(); fallback.callback = ctx.callback;
                 failUntil[tileId] = now2 + 60f;
-                ctxE.osmSuccess = false;
-                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { ctxE.osmSuccess = osmParsed != null; if (ctxE.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
+                fallback.osmSuccess = false;
+                yield return FetchOsmMap(minLat, minLon, maxLat, maxLon, tileId, centerLat, centerLon, (raw, osmParsed) => { fallback.osmSuccess = osmParsed != null; if (fallback.osmSuccess && ctx.callback != null) ctx.callback(raw, osmParsed); }, freshCallback, gen);
                 if (gen != requestGeneration) yield break;
-                if (ctxE.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
-                else yield return UseStaleCache(tileId, centerLat, centerLon, ctxE.callback, gen);
+                if (fallback.osmSuccess) { consecFails = 0; offlineUntil = 0f; failUntil.Remove(tileId); }
+                else yield return UseStaleCache(tileId, centerLat, centerLon, fallback.callback, gen);
                 yield break;
             }
             // The raw body is cached before parsing, so it is stored even when the parse later

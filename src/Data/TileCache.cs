@@ -414,8 +414,7 @@ namespace RENMETO.Data
         {
             try
             {
-                string root = GetRoot();
-                DirectoryInfo dir = new DirectoryInfo(root);
+                DirectoryInfo dir = new DirectoryInfo(GetRoot());
                 FileInfo[] files = dir.GetFiles("*.json");
                 foreach (FileInfo file in files)
                 {
