@@ -219,7 +219,7 @@ namespace RENMETO.Generation
             int bayStart = (int)(Hash01(id, 77) * nBays);
             float shift = 0f;
             bool swapUV = Hash01(id, 91) < 0.5f;
-            bool elongVert = kind != BuildingKind.House && Hash01(id, 93) < 0.35f;
+            bool flipV = kind != BuildingKind.House && Hash01(id, 93) < 0.35f;
             // One vertical repeat per 48 units including the 0.5 below base, e.g. height 11.5
             // gives 0.25.
             float yTile = (h + 0.5f) / 48f;
@@ -256,10 +256,10 @@ namespace RENMETO.Generation
                 var p1 = new Vector3(a.x, wallT, a.y);
                 var p2 = new Vector3(b.x, wallB, b.y);
                 var p3 = new Vector3(b.x, wallT, b.y);
-                // When set, the bay is mirrored horizontally; elongVert flips V top to bottom.
+                // When set, the bay is mirrored horizontally; flipV flips V top to bottom.
                 float uA = swapUV ? uMaxN : uMinN, uB = swapUV ? uMinN : uMaxN;
-                float v0 = elongVert ? yTile + shift : shift;
-                float v1 = elongVert ? shift : yTile + shift;
+                float v0 = flipV ? yTile + shift : shift;
+                float v1 = flipV ? shift : yTile + shift;
                 acc.Tri(mat, p0, p1, p3,
                     new Vector2(uA, v0), new Vector2(uA, v1), new Vector2(uB, v1));
                 acc.Tri(mat, p0, p3, p2,
@@ -397,8 +397,8 @@ namespace RENMETO.Generation
                 // The full long-edge length; the clamp stays ordered because every edge is at
                 // least 1, making 0.35 times it larger than 0.3. A 10-unit edge gives an inset of
                 // 1.8 at each end.
-                float halfRun = Vector2.Distance(new Vector2(c0.x, c0.z), new Vector2(c1.x, c1.z));
-                float hipInset = Mathf.Clamp(halfRun * 0.18f, 0.3f, halfRun * 0.35f);
+                float runLength = Vector2.Distance(new Vector2(c0.x, c0.z), new Vector2(c1.x, c1.z));
+                float hipInset = Mathf.Clamp(runLength * 0.18f, 0.3f, runLength * 0.35f);
                 var inset = new Vector3(along.x * hipInset, 0f, along.y * hipInset);
                 ridge0 += inset;
                 ridge1 -= inset;
@@ -553,15 +553,15 @@ namespace RENMETO.Generation
                         float towerH = Mathf.Clamp(h * 0.12f, 2.5f, 5f);
                         float px = (minX + maxX) * 0.5f;
                         float pz = (minZ + maxZ) * 0.5f;
-                        float bw = baseY + h;
+                        float topY = baseY + h;
                         var coolingMat = SharedMats.DetailMat("water");
                         float ox = r * 0.62f;
-                        AppendBox(acc, trimMat, new Vector3(px - ox, bw + towerH * 0.5f, pz - ox), new Vector3(0.18f, towerH, 0.18f));
-                        AppendBox(acc, trimMat, new Vector3(px + ox, bw + towerH * 0.5f, pz - ox), new Vector3(0.18f, towerH, 0.18f));
-                        AppendBox(acc, trimMat, new Vector3(px - ox, bw + towerH * 0.5f, pz + ox), new Vector3(0.18f, towerH, 0.18f));
-                        AppendBox(acc, trimMat, new Vector3(px + ox, bw + towerH * 0.5f, pz + ox), new Vector3(0.18f, towerH, 0.18f));
-                        AppendCylinder(acc, coolingMat, new Vector3(px, bw + towerH, pz), r, r * 1.3f, 12);
-                        AppendBox(acc, trimMat, new Vector3(px, bw + towerH + r * 1.3f, pz), new Vector3(r * 1.5f, 0.16f, r * 1.5f));
+                        AppendBox(acc, trimMat, new Vector3(px - ox, topY + towerH * 0.5f, pz - ox), new Vector3(0.18f, towerH, 0.18f));
+                        AppendBox(acc, trimMat, new Vector3(px + ox, topY + towerH * 0.5f, pz - ox), new Vector3(0.18f, towerH, 0.18f));
+                        AppendBox(acc, trimMat, new Vector3(px - ox, topY + towerH * 0.5f, pz + ox), new Vector3(0.18f, towerH, 0.18f));
+                        AppendBox(acc, trimMat, new Vector3(px + ox, topY + towerH * 0.5f, pz + ox), new Vector3(0.18f, towerH, 0.18f));
+                        AppendCylinder(acc, coolingMat, new Vector3(px, topY + towerH, pz), r, r * 1.3f, 12);
+                        AppendBox(acc, trimMat, new Vector3(px, topY + towerH + r * 1.3f, pz), new Vector3(r * 1.5f, 0.16f, r * 1.5f));
                     }
                 }
             }

@@ -83,36 +83,36 @@ namespace RENMETO.Generation
             {
                 // Alpha-tested Standard material; emission carries the
                 // night light and is pushed in by SetGlobalFade.
-                Material grass = new Material(Shader.Find("Standard"));
-                grass.color = new Color(0.12f, 0.14f, 0.18f, 0f);
-                try { grass.EnableKeyword("_EMISSION"); }
+                Material lightMat = new Material(Shader.Find("Standard"));
+                lightMat.color = new Color(0.12f, 0.14f, 0.18f, 0f);
+                try { lightMat.EnableKeyword("_EMISSION"); }
                 catch { }
-                try { grass.EnableKeyword("_ALPHATEST_ON"); }
+                try { lightMat.EnableKeyword("_ALPHATEST_ON"); }
                 catch { }
-                try { grass.DisableKeyword("_ALPHABLEND_ON"); }
+                try { lightMat.DisableKeyword("_ALPHABLEND_ON"); }
                 catch { }
-                try { grass.DisableKeyword("_ALPHAPREMULTIPLY_ON"); }
+                try { lightMat.DisableKeyword("_ALPHAPREMULTIPLY_ON"); }
                 catch { }
                 try
                 {
-                    grass.SetFloat("_Mode", 1f);
-                    grass.SetInt("_SrcBlend", (int)BlendMode.One);
-                    grass.SetInt("_DstBlend", (int)BlendMode.Zero);
-                    grass.SetInt("_ZWrite", 1);
+                    lightMat.SetFloat("_Mode", 1f);
+                    lightMat.SetInt("_SrcBlend", (int)BlendMode.One);
+                    lightMat.SetInt("_DstBlend", (int)BlendMode.Zero);
+                    lightMat.SetInt("_ZWrite", 1);
                     // The albedo alpha written by SetGlobalFade is tested against this cutoff, so
                     // these surfaces stay clipped until that alpha reaches 0.4.
-                    grass.SetFloat("_Cutoff", 0.4f);
+                    lightMat.SetFloat("_Cutoff", 0.4f);
                 }
                 catch { }
 
                 Color emit = palette[i] * intens[i];
-                if (grass.HasProperty("_EmissionColor")) grass.SetColor("_EmissionColor", new Color(0f, 0f, 0f));
-                if (grass.HasProperty("_Glossiness")) grass.SetFloat("_Glossiness", 0f);
-                if (grass.HasProperty("_Metallic")) grass.SetFloat("_Metallic", 0f);
+                if (lightMat.HasProperty("_EmissionColor")) lightMat.SetColor("_EmissionColor", new Color(0f, 0f, 0f));
+                if (lightMat.HasProperty("_Glossiness")) lightMat.SetFloat("_Glossiness", 0f);
+                if (lightMat.HasProperty("_Metallic")) lightMat.SetFloat("_Metallic", 0f);
                 // 2450 is the AlphaTest queue, drawn after opaque geometry.
-                grass.renderQueue = 2450;
+                lightMat.renderQueue = 2450;
 
-                sharedMats[i] = grass;
+                sharedMats[i] = lightMat;
                 sharedBaseEmit[i] = emit;
             }
 
@@ -303,9 +303,9 @@ namespace RENMETO.Generation
                 // Albedo alpha rises from 0 at fade 0.05 and saturates at 1 once fade reaches
                 // about 0.955 (0.05 + 0.95 / 1.05). With the 0.4 cutoff, the shared surfaces show
                 // from fade about 0.41.
-                float mul = fade <= 0.05f ? 0f :
+                float alpha = fade <= 0.05f ? 0f :
                     Mathf.Clamp01((fade - 0.05f) / (1f - 0.05f) * 1.05f);
-                Color lampColor = new Color(0.12f, 0.14f, 0.18f, mul);
+                Color lampColor = new Color(0.12f, 0.14f, 0.18f, alpha);
                 for (int i = 0; i < sharedMats.Length; i++)
                 {
                     if (sharedMats[i] == null) continue;
@@ -351,11 +351,11 @@ namespace RENMETO.Generation
                     // centre.
                     float u = (x / (float)(N - 1)) * 2f - 1f;
                     float v = (y / (float)(N - 1)) * 2f - 1f;
-                    float elOffU = 0.62f;
-                    float elOffV = 1.18f;
+                    float weightU = 0.62f;
+                    float weightV = 1.18f;
                     // The unequal weights stretch the blob along x and squeeze it along y. Along
                     // y, alpha reaches 0 at |v| ≈ 0.92 (1 / sqrt(1.18)).
-                    float dist = Mathf.Sqrt(u * u * elOffU + v * v * elOffV);
+                    float dist = Mathf.Sqrt(u * u * weightU + v * v * weightV);
                     float a = Mathf.Clamp01(1f - dist);
                     a = a * a * (3f - 2f * a); // smooth Hermite ease
                     a = Mathf.Pow(a, 0.85f);
@@ -421,7 +421,7 @@ namespace RENMETO.Generation
                 h = (h ^ ((int)((uint)h >> 16))) * 0x7FEB352D;
                 h = (h ^ ((int)((uint)h >> 15))) * unchecked((int)0x846CA68B);
                 h = (h ^ ((int)((uint)h >> 16))) & 0x00FFFFFF;
-                return (float)(uint)h / 16777215f;
+                return (uint)h / 16777215f;
             }
         }
 

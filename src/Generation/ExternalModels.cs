@@ -188,9 +188,9 @@ namespace RENMETO.Generation
                 // model.cfg is read from the folder holding the resolved file. A flat <id>.obj or
                 // an override path therefore picks up whatever model.cfg sits beside it.
                 ApplyConfig(def, Path.Combine(Path.GetDirectoryName(path), "model.cfg"));
-                float levelScale = RenmetoConfig.ModelScale(id);
+                float idScale = RenmetoConfig.ModelScale(id);
                 // The per-id scale multiplies the cfg scale; values within 0.001 of 1 are ignored.
-                if (Math.Abs(levelScale - 1f) > 0.001f) def.scale *= levelScale;
+                if (Math.Abs(idScale - 1f) > 0.001f) def.scale *= idScale;
                 // Bounds are recomputed before caching because TrySpawn's autoHeight divides by
                 // their height.
                 def.mesh.RecalculateBounds();
@@ -322,14 +322,14 @@ namespace RENMETO.Generation
                             int first = vpos.Count;
                             for (int i = 1; i < parts.Length; i++)
                             {
-                                string[] face = parts[i].Split('/');
-                                int pi = ResolveIndex(face[0], pos.Count);
+                                string[] corner = parts[i].Split('/');
+                                int pi = ResolveIndex(corner[0], pos.Count);
                                 if (pi < 0 || pi >= pos.Count) continue;
                                 vpos.Add(pos[pi]);
-                                vnrm.Add(face.Length > 2 && hasNormals
-                                    ? ResolveNormal(face[2], nrm) : Vector3.zero);
-                                vuv.Add(face.Length > 1 && face[1].Length > 0
-                                    ? ResolveUv(face[1], uv) : Vector2.zero);
+                                vnrm.Add(corner.Length > 2 && hasNormals
+                                    ? ResolveNormal(corner[2], nrm) : Vector3.zero);
+                                vuv.Add(corner.Length > 1 && corner[1].Length > 0
+                                    ? ResolveUv(corner[1], uv) : Vector2.zero);
                             }
                             int added = vpos.Count - first;
                             // n corners give n - 2 fan triangles, e.g. corners 0..3 relative to

@@ -145,14 +145,6 @@ namespace RENMETO.Generation
                 if (tier == 2 && !heroes.Contains(p))
                     tier = 1;
 
-                if (tier == 2 && p.heroMesh == null && heroes.Contains(p))
-                {
-                    var minimalData = new RENMETO.Data.BuildingData
-                    {
-                        id = 999, height = p.height, buildingType = p.kind.ToString(),
-                    };
-                }
-
                 p.ApplyLod(tier);
             }
         }

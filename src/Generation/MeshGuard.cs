@@ -14,7 +14,7 @@ namespace RENMETO.Generation
         /// </summary>
         private const float MaxLocal = 5000f;
         /// <summary>
-        /// Compared squared against 6.25e6 in IsValidMesh, so changing this alone has no effect.
+        /// Longest allowed triangle edge; IsValidMesh compares squared edge lengths against its square.
         /// </summary>
         private const float MaxEdge  = 2500f;
 
@@ -62,10 +62,9 @@ namespace RENMETO.Generation
                 {
                     int a = tris[i], b = tris[i + 1], c = tris[i + 2];
                     if (a < 0 || b < 0 || c < 0 || a >= scratch.Count || b >= scratch.Count || c >= scratch.Count) return false;
-                    // max allowed edge 2500 m; 6.25e6 = 2500^2
-                    if ((scratch[a] - scratch[b]).sqrMagnitude > 6.25e6f) return false;
-                    if ((scratch[b] - scratch[c]).sqrMagnitude > 6.25e6f) return false;
-                    if ((scratch[c] - scratch[a]).sqrMagnitude > 6.25e6f) return false;
+                    if ((scratch[a] - scratch[b]).sqrMagnitude > MaxEdge * MaxEdge) return false;
+                    if ((scratch[b] - scratch[c]).sqrMagnitude > MaxEdge * MaxEdge) return false;
+                    if ((scratch[c] - scratch[a]).sqrMagnitude > MaxEdge * MaxEdge) return false;
                 }
                 return true;
             }
@@ -86,19 +85,19 @@ namespace RENMETO.Generation
 
             // Shoelace sum over the XZ plane; Y is ignored. For a 2x2 square the sum is 8 and the
             // area 4.
-            float source = 0f;
+            float polygonArea = 0f;
             for (int i = 0; i < points.Count; ++i)
             {
                 Vector3 a = points[i];
                 Vector3 b = points[(i + 1) % points.Count];
-                source += a.x * b.z - b.x * a.z;
+                polygonArea += a.x * b.z - b.x * a.z;
             }
-            source = Mathf.Abs(source * 0.5f);
+            polygonArea = Mathf.Abs(polygonArea * 0.5f);
             // Polygons under one square unit are rejected, which also keeps the tolerance below
             // from dominating.
-            if (source < 1.0f) return false;
+            if (polygonArea < 1.0f) return false;
 
-            float triangles = 0f;
+            float triangleArea = 0f;
             for (int i = 0; i < tris.Count; i += 3)
             {
                 int a = tris[i], b = tris[i + 1], c = tris[i + 2];
@@ -108,13 +107,13 @@ namespace RENMETO.Generation
                 float area = Mathf.Abs((pb.x - pa.x) * (pc.z - pa.z) - (pb.z - pa.z) * (pc.x - pa.x)) * 0.5f;
                 // Slivers under 0.001 square units fail even when the total would still match.
                 if (area < 0.001f) return false;
-                triangles += area;
+                triangleArea += area;
             }
 
             // The tolerance is 2% of the area but never below 1: an area of 10 allows ±1, an area
             // of 500 allows ±10.
-            float tolerance = Mathf.Max(1.0f, source * 0.02f);
-            return Mathf.Abs(triangles - source) <= tolerance;
+            float tolerance = Mathf.Max(1.0f, polygonArea * 0.02f);
+            return Mathf.Abs(triangleArea - polygonArea) <= tolerance;
         }
     }
 }

@@ -120,7 +120,7 @@ namespace RENMETO.Generation
             lotMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
             // Some shaders lack _ZWrite, and a failure to set it is ignored.
             try { lotMat.SetInt("_ZWrite", 1); } catch { }
-            if (lotMat.HasProperty("_Glossiness")) lotMat.SetFloat("_Glossiness", MarkingAboveSurface);
+            if (lotMat.HasProperty("_Glossiness")) lotMat.SetFloat("_Glossiness", 0.05f);
             if (lotMat.HasProperty("_Metallic")) lotMat.SetFloat("_Metallic", 0f);
             return lotMat;
         }

@@ -81,7 +81,7 @@ namespace RENMETO.Generation
                 m.mainTexture = null;
             }
             if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.05f);
-            m.renderQueue = 2000; // opaque geometry queue
+            m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry; // opaque geometry queue
             // The shader may not expose _ZWrite, and this call is allowed to fail silently.
             try { m.SetInt("_ZWrite", 1); } catch { }
             if (textured) sharedRoadMat = m;
@@ -156,10 +156,10 @@ namespace RENMETO.Generation
             if (tileRoot == null || body == null) yield break;
             // The tile's centre is taken from the transform's current position. The clip half-size
             // is fixed at TileRoadRadius, so roads are cut to a square 2000 units on a side.
-            var lookup = BuildLocalRoutine(rd, tileRoot, body, roadMat,
+            var inner = BuildLocalRoutine(rd, tileRoot, body, roadMat,
                 body.GetLatitude(tileRoot.position), body.GetLongitude(tileRoot.position),
                 TileRoadRadius, onComplete, textured, baseOffset, incremental);
-            while (lookup.MoveNext()) yield return lookup.Current;
+            while (inner.MoveNext()) yield return inner.Current;
         }
 
         static IEnumerator BuildLocalRoutine(RoadData rd, Transform tileRoot,
@@ -759,8 +759,7 @@ namespace RENMETO.Generation
         {
             try
             {
-                Vector3d normal = body.GetRelSurfaceNVector(lat, lon);
-                Vector3d n = normal.normalized;
+                Vector3d n = body.GetRelSurfaceNVector(lat, lon).normalized;
                 if (n.sqrMagnitude > 1e-3) return n;
             }
             catch { }
@@ -799,9 +798,9 @@ namespace RENMETO.Generation
                 for (int j = 0; j < 4; j++)
                 {
                     int a = i * 5 + j, b = i * 5 + j + 1;
-                    int cc = (i + 1) * 5 + j, e = (i + 1) * 5 + j + 1;
-                    tris.Add(a); tris.Add(e); tris.Add(cc);
-                    tris.Add(a); tris.Add(b); tris.Add(e);
+                    int c = (i + 1) * 5 + j, d = (i + 1) * 5 + j + 1;
+                    tris.Add(a); tris.Add(d); tris.Add(c);
+                    tris.Add(a); tris.Add(b); tris.Add(d);
                 }
             }
 

@@ -381,10 +381,10 @@ namespace RENMETO.Generation
 
                     // Bay/floor seams: a shadow line on the leading and trailing edge of
                     // each bay and a mortar line on the last row of each floor.
-                    float fx = 0f;
-                    if (bx == 0) fx = 0.06f;             // leading edge of the bay
-                    else if (bx == bW - 1) fx = 0.03f;   // trailing edge of the bay
-                    if (ly == fH - 1) fx += 0.04f;       // mortar line on the last row of each floor
+                    float seamShade = 0f;
+                    if (bx == 0) seamShade = 0.06f;             // leading edge of the bay
+                    else if (bx == bW - 1) seamShade = 0.03f;   // trailing edge of the bay
+                    if (ly == fH - 1) seamShade += 0.04f;       // mortar line on the last row of each floor
 
                     Color result;
 
@@ -452,7 +452,7 @@ namespace RENMETO.Generation
                                 // columns 7 and 8.
                                 if (tileY == 0 && hx >= 7 && hx <= 8 && hy >= 0 && hy <= 6)
                                     result = Color.Lerp(window, new Color(0.28f, 0.18f, 0.12f), 0.6f);
-                                result = Color.Lerp(result, Color.black, fx * 0.25f);
+                                result = Color.Lerp(result, Color.black, seamShade * 0.25f);
                             }
                         }
                         else if (industrial)
@@ -495,59 +495,56 @@ namespace RENMETO.Generation
                             }
                             if (solid) { result = Color.Lerp(cell, window, 0.08f); pxBuf[x + y * W] = result; continue; }
 
-                            bool isGlass, isMullion;
-                            PunchedCell(type, bW, fH, bx, ly, out isGlass, out isMullion);
-                            if (isMullion)
+                            bool inGlass, isFrame;
+                            PunchedCell(type, bW, fH, bx, ly, out inGlass, out isFrame);
+                            if (isFrame)
                             {
                                 result = window;
-                                int pgx0, pgy0, pgw2, pgh2;
-                                PunchedRect(type, bW, fH, out pgx0, out pgy0, out pgw2, out pgh2);
-                                if (ly == pgy0)           result = Color.Lerp(result, Color.black, 0.35f);
-                                else if (ly == pgy0 + pgh2 - 1) result = Color.Lerp(result, Color.white, 0.14f);
+                                int gx0, gy0, gw, gh;
+                                PunchedRect(type, bW, fH, out gx0, out gy0, out gw, out gh);
+                                if (ly == gy0)           result = Color.Lerp(result, Color.black, 0.35f);
+                                else if (ly == gy0 + gh - 1) result = Color.Lerp(result, Color.white, 0.14f);
                                 else                      result = Color.Lerp(result, Color.black, 0.12f);
                             }
-                            else if (isGlass)
+                            else if (inGlass)
                             {
                                 float rnd = Hash01(bi, fi, seed + 19);
                                 float ft = ly / Mathf.Max(1, (float)fH);
                                 Color glass = Color.Lerp(stoneB, stoneA, Mathf.Clamp01(ft * 1.2f));
                                 glass = Color.Lerp(glass, Color.grey, (rnd - 0.5f) * 0.12f);
-                                // PunchedRect fills its outputs in order: x origin, y origin,
-                                // width, height. So gwx0 gets the x origin and gly0 the y origin,
-                                // whatever the declaration order suggests.
-                                int gly0, gwx0, gh2, gw2b;
-                                PunchedRect(type, bW, fH, out gwx0, out gly0, out gw2b, out gh2);
-                                if (ly <= gly0 + 2 && Hash01(bi, fi, seed + 29) > 0.45f)
+                                int gx0, gy0, gw, gh;
+                                PunchedRect(type, bW, fH, out gx0, out gy0, out gw, out gh);
+                                if (ly <= gy0 + 2 && Hash01(bi, fi, seed + 29) > 0.45f)
                                     glass = Color.Lerp(glass, new Color(0.6f, 0.68f, 0.74f), 0.18f);
                                 if (Hash01(bi + 3, fi * 2 + 1, seed + 37) < 0.2f && (ly & 1) == 0)
                                     glass = Color.Lerp(glass, window, 0.38f);
                                 if (Hash01(bi * 3, fi * 5, seed + 41) < 0.15f)
-                                    if (bx == gwx0 + 1 || bx == gwx0 + 2) glass = Color.Lerp(glass, window, 0.3f);
+                                    if (bx == gx0 + 1 || bx == gx0 + 2) glass = Color.Lerp(glass, window, 0.3f);
                                 if (rnd < 0.05f) glass *= 0.6f; else if (rnd < 0.11f) glass = Color.Lerp(glass, window, 0.3f);
                                 result = glass;
                             }
                             else
                             {
                                 result = cell;
-                                int gbx2, gby0, gw2c, gh2c;
-                                if (PunchedRect(type, bW, fH, out gbx2, out gby0, out gw2c, out gh2c))
+                                int gx0, gy0, gw, gh;
+                                if (PunchedRect(type, bW, fH, out gx0, out gy0, out gw, out gh))
                                 {
                                     // The ring one pixel outside the opening is tinted toward the
                                     // window colour. The row just below the opening is lightened
                                     // as a sill and the next two rows are shaded. Roughly 45% of
                                     // cells get a faint streak under the sill.
-                                    if (bx == gbx2 - 1 || bx == gbx2 + gw2c || ly == gby0 - 1 || ly == gby0 + gh2c)
+                                    if (bx == gx0 - 1 || bx == gx0 + gw || ly == gy0 - 1 || ly == gy0 + gh)
                                         result = Color.Lerp(result, window, 0.14f);
-                                    if (ly == gby0 + gh2c) result = Color.Lerp(result, Color.white, 0.08f);
-                                    else if (ly == gby0 + gh2c + 1 || ly == gby0 + gh2c + 2)
+                                    if (ly == gy0 + gh) result = Color.Lerp(result, Color.white, 0.08f);
+                                    else if (ly == gy0 + gh + 1 || ly == gy0 + gh + 2)
                                         result = Color.Lerp(result, Color.black, 0.1f);
-                                    if (bx >= gbx2 + 1 && bx <= gbx2 + gw2c - 2 && ly > gby0 + gh2c
-                                        && ly <= gby0 + gh2c + 5 && Hash01(bi, fi, seed + 149) > 0.55f)
+                                    if (bx >= gx0 + 1 && bx <= gx0 + gw - 2 && ly > gy0 + gh
+                                        && ly <= gy0 + gh + 5 && Hash01(bi, fi, seed + 149) > 0.55f)
                                         result = Color.Lerp(result, Color.black, 0.07f);
                                 }
                                 if (ly < 2) result = Color.Lerp(result, window, 0.5f);
                                 if (bx == 0) result = Color.Lerp(result, Color.black, 0.08f);
-                                result = Color.Lerp(result, Color.black, fx * 0.35f);
+                                result = Color.Lerp(result, Color.black, seamShade * 0.35f);
                             }
                         }
                     }
@@ -649,11 +646,11 @@ namespace RENMETO.Generation
                 }
                 else if (industrial)
                 {
-                    bool isPanel = fi % 3 == 1;
-                    bool isCell, isWin;
-                    IndustrialCell(bW, fH, bx, ly, isPanel, out isCell, out isWin);
-                    if (isCell && !isWin) isInLit = true;
-                    else if (isWin) isInMul = true;
+                    bool winRow = fi % 3 == 1;
+                    bool inGlass, isFrame;
+                    IndustrialCell(bW, fH, bx, ly, winRow, out inGlass, out isFrame);
+                    if (inGlass && !isFrame) isInLit = true;
+                    else if (isFrame) isInMul = true;
                 }
                 else if (type == "house")
                 {
@@ -661,18 +658,18 @@ namespace RENMETO.Generation
                     bool inSet2 = hx >= 9 && hx <= 12 && hy >= 8 && hy <= 16;
                     if (inSet1 || inSet2)
                     {
-                        bool iw1 = inSet1 && (hx == 3 || hx == 6 || hy == 8 || hy == 16);
-                        bool isMullion = iw1 || (inSet2 && (hx == 9 || hx == 12 || hy == 8 || hy == 16));
-                        if (!isMullion) isInLit = true;
+                        bool onFrame1 = inSet1 && (hx == 3 || hx == 6 || hy == 8 || hy == 16);
+                        bool isFrame = onFrame1 || (inSet2 && (hx == 9 || hx == 12 || hy == 8 || hy == 16));
+                        if (!isFrame) isInLit = true;
                     }
                 }
                 else if (!industrial)
                 {
                     // punched windows
-                    bool isGlass, isMullion;
-                    PunchedCell(type, bW, fH, bx, ly, out isGlass, out isMullion);
-                    if (isGlass && !isMullion) isInLit = true;
-                    else if (isMullion) isInMul = true;
+                    bool inGlass, isFrame;
+                    PunchedCell(type, bW, fH, bx, ly, out inGlass, out isFrame);
+                    if (inGlass && !isFrame) isInLit = true;
+                    else if (isFrame) isInMul = true;
                 }
                 // Each window cell is lit with a probability chosen per floor and scaled by
                 // the type's base fraction, hashed on bay and floor.
@@ -682,10 +679,10 @@ namespace RENMETO.Generation
                     // the variant, so each variant lights different floors. About 40% of floors
                     // are busy (p 0.82), 14% are partly lit (0.32) and 46% are nearly dark
                     // (0.035).
-                    float lit = Hash01(fi, variant*131+7, seed+101);
+                    float tierHash = Hash01(fi, variant*131+7, seed+101);
                     float p;
-                    if      (lit < 0.40f) p = 0.82f;
-                    else if (lit < 0.54f) p = 0.32f;
+                    if      (tierHash < 0.40f) p = 0.82f;
+                    else if (tierHash < 0.54f) p = 0.32f;
                     else                  p = 0.035f;
                     // About 4% of curtain-wall cells never light.
                     if (Hash01(bi, fi, seed+202) < 0.04f && curtain) p = 0f;
@@ -706,11 +703,11 @@ namespace RENMETO.Generation
                         // Colour split: about 68% warmHi, 18% warmMid, 9% warmLow and 5%
                         // coolWhite.
                         float colorHash = Hash01(bi*5+fi*11, fi*17+bi*23, seed+53);
-                        Color colHi;
-                        if      (colorHash < 0.68f) colHi = warmHi;
-                        else if (colorHash < 0.86f) colHi = warmMid;
-                        else if (colorHash < 0.95f) colHi = warmLow;
-                        else                        colHi = coolWhite;
+                        Color lightCol;
+                        if      (colorHash < 0.68f) lightCol = warmHi;
+                        else if (colorHash < 0.86f) lightCol = warmMid;
+                        else if (colorHash < 0.95f) lightCol = warmLow;
+                        else                        lightCol = coolWhite;
 
                         float bright = Hash01(bi, fi, seed+71);
                         // Fill runs from 0.85 to 1.10. About 8% of cells drop to 45% of that and
@@ -724,18 +721,18 @@ namespace RENMETO.Generation
                         // of the opening at 45% for cells whose deadFill is below 0.12. With gy0 =
                         // 6 and gh = 19 the band covers rows 14 to 16 of the floor.
                         if ((!curtain && !industrial && type != "house")
-                            && PunchedRect(type, bW, fH, out int pgx0i, out int pgy0i, out int pgwi, out int pghi)
-                            && ly >= pgy0i + pghi / 2 - 1 && ly <= pgy0i + pghi / 2 + 1 && deadFill < 0.12f)
+                            && PunchedRect(type, bW, fH, out int gx0, out int gy0, out int gw, out int gh)
+                            && ly >= gy0 + gh / 2 - 1 && ly <= gy0 + gh / 2 + 1 && deadFill < 0.12f)
                         {
-                            outVal = colHi * (fill * 0.45f);
+                            outVal = lightCol * (fill * 0.45f);
                         }
                         else
                         {
-                            float moveness = 1f;
+                            float edgeFactor = 1f;
                             // The outer two pixels of the bay/floor cell are drawn at 88%. This is
                             // measured against the cell, not the window opening.
-                            if (bx <= 1 || bx >= bW - 2 || ly <= 1 || ly >= fH - 2) moveness = 0.88f;
-                            outVal = colHi * (fill * moveness);
+                            if (bx <= 1 || bx >= bW - 2 || ly <= 1 || ly >= fH - 2) edgeFactor = 0.88f;
+                            outVal = lightCol * (fill * edgeFactor);
                         }
                         if (industrial) outVal *= 0.96f;
                     }
@@ -787,14 +784,14 @@ namespace RENMETO.Generation
                         // running bond, so a tile joint falls where (x + 8) % 16 == 0.
                         int course = y / 10;
                         int ly = y % 10;
-                        int row = (course & 1) * 8;
-                        int lx = (x + row) % 16;
+                        int bondOffset = (course & 1) * 8;
+                        int lx = (x + bondOffset) % 16;
                         if (ly == 0) cell *= 0.72f;
                         if (lx == 0) cell *= 0.78f;
                         if (ly == 1) cell *= 0.96f;
                         if (ly == 2) cell = Color.Lerp(cell, Color.white, 0.04f);
                         // About 12% of tiles are tinted warmer and 8% darker, chosen per tile.
-                        float v = Hash01((x + row) >> 4, course, seed + 31);
+                        float v = Hash01((x + bondOffset) >> 4, course, seed + 31);
                         if (v > 0.88f) cell = Color.Lerp(cell, new Color(0.55f, 0.32f, 0.22f), 0.18f);
                         else if (v < 0.08f) cell = Color.Lerp(cell, Color.black, 0.10f);
                     }
