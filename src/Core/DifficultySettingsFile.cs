@@ -30,8 +30,7 @@ namespace RENMETO.Core
             {
                 var targetPath = FilePath;
                 if (string.IsNullOrEmpty(targetPath)) return;
-                var dir = Path.GetDirectoryName(targetPath);
-                Directory.CreateDirectory(dir);
+                Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
                 // The file's own node is updated, so the window's settings stored beside these
                 // keys survive a difficulty save.
                 var cfg = ReadNode(targetPath);

@@ -368,14 +368,14 @@ namespace RENMETO.Core
             modelStatusCache.Clear();
             foreach (var def in RENMETO.Generation.LandmarkBuilder.All)
             {
-                string ov = RenmetoConfig.ModelOverride(def.id);
+                string overridePath = RenmetoConfig.ModelOverride(def.id);
                 string resolved = RenmetoConfig.ExternalModels ? RENMETO.Generation.ExternalModels.ModelPath(def.id) : null;
                 string status;
                 // Precedence: external models off, then a resolved external file, then an override
                 // whose file did not resolve, then built-in.
                 if (!RenmetoConfig.ExternalModels) status = RenmetoLoc.Get("RENMETO_ModelDisabled");
                 else if (resolved != null) status = RenmetoLoc.Format("RENMETO_ModelExternal", Path.GetFileName(resolved));
-                else if (!string.IsNullOrEmpty(ov)) status = RenmetoLoc.Format("RENMETO_ModelMissing", Path.GetFileName(ov));
+                else if (!string.IsNullOrEmpty(overridePath)) status = RenmetoLoc.Format("RENMETO_ModelMissing", Path.GetFileName(overridePath));
                 else status = RenmetoLoc.Get("RENMETO_ModelBuiltin");
                 modelStatusCache[def.id] = status;
             }
@@ -616,22 +616,22 @@ namespace RENMETO.Core
         {
             while (true) {
                 try {
-                    DifficultySettings cp = HighLogic.CurrentGame != null
+                    DifficultySettings settings = HighLogic.CurrentGame != null
                         ? HighLogic.CurrentGame.Parameters.CustomParams<DifficultySettings>()
                         : null;
-                    if (cp != null) {
-                        float ft, fd, fm;
-                        bool fe;
-                        bool saved = DifficultySettingsFile.Load(out ft, out fe, out fd, out fm);
+                    if (settings != null) {
+                        float fileTiles, fileLodStart, fileLoads;
+                        bool fileLod;
+                        bool loaded = DifficultySettingsFile.Load(out fileTiles, out fileLod, out fileLodStart, out fileLoads);
                         // The tolerances (0.01 for counts, 0.5 for distance) stop float noise from
                         // causing repeated rewrites.
-                        bool differs = !saved
-                            || Math.Abs(cp.tileCount - ft) > 0.01f
-                            || cp.lodEnabled != fe
-                            || Math.Abs(cp.lodStartDistance - fd) > 0.5f
-                            || Math.Abs(cp.maxConcurrentLoads - fm) > 0.01f;
+                        bool differs = !loaded
+                            || Math.Abs(settings.tileCount - fileTiles) > 0.01f
+                            || settings.lodEnabled != fileLod
+                            || Math.Abs(settings.lodStartDistance - fileLodStart) > 0.5f
+                            || Math.Abs(settings.maxConcurrentLoads - fileLoads) > 0.01f;
                         if (differs) {
-                            DifficultySettingsFile.Save(cp.tileCount, cp.lodEnabled, cp.lodStartDistance, cp.maxConcurrentLoads);
+                            DifficultySettingsFile.Save(settings.tileCount, settings.lodEnabled, settings.lodStartDistance, settings.maxConcurrentLoads);
                         }
                         DifficultySettings.ReloadFileCache();
                     }

@@ -24,8 +24,8 @@ namespace RENMETO.UI
         public static void ShowOnFirstLaunch()
         {
             GameObject go = new GameObject("RENMETO_Credits");
-            var cp = go.AddComponent<CreditsPanel>();
-            cp.visible = true;
+            var panel = go.AddComponent<CreditsPanel>();
+            panel.visible = true;
             hasShownFirst = true;
             // Survives scene loads, so the Alt+F9 toggle keeps working in every scene.
             GameObject.DontDestroyOnLoad(go);
