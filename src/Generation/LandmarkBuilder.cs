@@ -37,15 +37,12 @@ namespace RENMETO.Generation
         /// </summary>
         public static bool TryGetLandmarksForTile(double tileLat, double tileLon, double halfSize, List<LandmarkDef> result)
         {
-            double radiusLat = halfSize / CoordinateConverter.LatitudeMetersPerDegree;
-            double radiusLon = halfSize / CoordinateConverter.LongitudeMetersPerDegree(tileLat);
             bool added = false;
             foreach (LandmarkDef def in All)
             {
                 if (def.body != null) continue;
-                double dy = def.lat - tileLat;
-                double dx = TileStreamer.LongitudeDelta(def.lon, tileLon);
-                if (dy >= -radiusLat && dy < radiusLat && dx >= -radiusLon && dx < radiusLon)
+                var site = new List<double[]> { new[] { def.lat, def.lon } };
+                if (TileStreamer.IsOwnedByTile(site, tileLat, tileLon, halfSize))
                 {
                     result.Add(def);
                     added = true;
@@ -75,8 +72,8 @@ namespace RENMETO.Generation
             if (def == null || parent == null || body == null) return null;
             Vector3d site = CoordinateConverter.GetTerrainSurfacePositionPrecise(body, def.lat, def.lon);
             Vector3d up = (site - body.position).normalized;
-            Vector3 worldPos = new Vector3((float)site.x, (float)site.y, (float)site.z);
-            Quaternion worldRot = Quaternion.FromToRotation(Vector3.up, new Vector3((float)up.x, (float)up.y, (float)up.z));
+            Vector3 worldPos = site.ToVector3();
+            Quaternion worldRot = Quaternion.FromToRotation(Vector3.up, up.ToVector3());
             float scale = CoordinateConverter.ScaleMeters(1f);
 
             GameObject go;

@@ -1033,7 +1033,7 @@ namespace RENMETO.Streaming
             return false;
         }
 
-        private bool IsOwnedByTile(List<double[]> points, double lat, double lon, double radius)
+        internal static bool IsOwnedByTile(List<double[]> points, double lat, double lon, double radius)
         {
             double avgLat, avgLon;
             if (!GetAverage(points, out avgLat, out avgLon)) return false;
@@ -1324,7 +1324,7 @@ namespace RENMETO.Streaming
         }
 
         /// <summary>Average of the valid points; false when there are none.</summary>
-        private bool GetAverage(List<double[]> points, out double lat, out double lon)
+        private static bool GetAverage(List<double[]> points, out double lat, out double lon)
         {
             lat = 0.0;
             lon = 0.0;
