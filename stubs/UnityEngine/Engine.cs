@@ -297,7 +297,7 @@ namespace UnityEngine
             {
                 DestroyGameObject(child.gameObject, false);
             }
-            if (detach) go.transform.DetachForDestroy();
+            if (detach) go.transform.Detach();
             go.transform.Children.Clear();
             go.transform.StandInDestroyed = true;
             go.Components.Clear();

@@ -26,7 +26,7 @@ namespace UnityEngine
                 return false;
             }
             if (image == null || image.Width <= 0 || image.Height <= 0) return false;
-            tex.StandInResize(image.Width, image.Height);
+            tex.SetSize(image.Width, image.Height);
             return true;
         }
     }

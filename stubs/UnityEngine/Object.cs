@@ -110,7 +110,7 @@ namespace UnityEngine
         {
             get
             {
-                for (Transform t = transformValue; (object)t != null; t = t.ParentTransform)
+                for (Transform t = transformValue; (object)t != null; t = t.parent)
                 {
                     if (!t.gameObject.active) return false;
                 }

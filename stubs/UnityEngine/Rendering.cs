@@ -230,12 +230,6 @@ namespace UnityEngine
             SetSize(width, height);
         }
 
-        /// <summary>Stand-in only: gives the texture a new size (for ImageConversion.LoadImage).</summary>
-        internal void StandInResize(int width, int height)
-        {
-            SetSize(width, height);
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
         }

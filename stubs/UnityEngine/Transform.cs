@@ -21,9 +21,6 @@ namespace UnityEngine
 
         public Transform parent { get { return parentValue; } }
 
-        /// <summary>The parent without the destroyed-equals-null check (for walking the hierarchy).</summary>
-        internal Transform ParentTransform { get { return parentValue; } }
-
         internal Transform Root
         {
             get
@@ -135,8 +132,7 @@ namespace UnityEngine
             Quaternion worldRot = rotation;
             Vector3 worldScale = LossyScale;
 
-            if ((object)parentValue != null) parentValue.Children.Remove(this);
-            else StandInEngine.RemoveRoot(gameObject);
+            Detach();
             parentValue = parent;
             if ((object)parent != null) parent.Children.Add(this);
             else StandInEngine.AddRoot(gameObject);
@@ -151,8 +147,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Detaches from the parent's child list without making this a root (used when destroying).</summary>
-        internal void DetachForDestroy()
+        /// <summary>Leaves the parent's child list, or the roots, without joining another.</summary>
+        internal void Detach()
         {
             if ((object)parentValue != null) parentValue.Children.Remove(this);
             else StandInEngine.RemoveRoot(gameObject);
