@@ -205,7 +205,7 @@ public sealed class KspStart
         vessel.longitude = lon;
         vessel.altitude = alt;
         Vector3d offset = vessel.GetWorldPos3D();
-        foreach (var b in FlightGlobals.Bodies ?? new List<CelestialBody> { body }) b.position = b.position - offset;
+        foreach (var b in FlightGlobals.Bodies) b.position = b.position - offset;
     }
 
     CelestialBody Body(string name)

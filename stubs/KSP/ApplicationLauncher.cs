@@ -24,7 +24,7 @@ namespace KSP.UI.Screens
             GameObject go = new GameObject("ApplicationLauncherButton");
             go.transform.SetParent(transform, false);
             ApplicationLauncherButton button = go.AddComponent<ApplicationLauncherButton>();
-            button.Setup(onTrue, onFalse, onHover, onHoverOut, onEnable, onDisable, visibleInScenes, texture);
+            button.Setup(onTrue, onFalse);
             StandInButtons.Add(button);
             return button;
         }
@@ -46,27 +46,15 @@ namespace KSP.UI.Screens
     {
         private Callback onTrue;
         private Callback onFalse;
-        private Callback onHover;
-        private Callback onHoverOut;
-        private Callback onEnable;
-        private Callback onDisable;
-        private ApplicationLauncher.AppScenes visibleInScenes;
-        private Texture texture;
 
         /// <summary>Stand-in only: whether the button is toggled on.</summary>
         public bool StandInIsOn { get; private set; }
 
-        internal void Setup(Callback onTrue, Callback onFalse, Callback onHover, Callback onHoverOut,
-            Callback onEnable, Callback onDisable, ApplicationLauncher.AppScenes visibleInScenes, Texture texture)
+        /// <summary>Keeps the two callbacks a click calls; the rest of the button is not drawn here.</summary>
+        internal void Setup(Callback onTrue, Callback onFalse)
         {
             this.onTrue = onTrue;
             this.onFalse = onFalse;
-            this.onHover = onHover;
-            this.onHoverOut = onHoverOut;
-            this.onEnable = onEnable;
-            this.onDisable = onDisable;
-            this.visibleInScenes = visibleInScenes;
-            this.texture = texture;
         }
 
         /// <summary>

@@ -136,21 +136,7 @@ public class GameParameters
             }
             foreach (FieldInfo field in PersistedFields())
             {
-                object value = field.GetValue(this);
-                string text;
-                if (value == null)
-                {
-                    text = "";
-                }
-                else if (value is IFormattable formattable)
-                {
-                    text = formattable.ToString(null, CultureInfo.InvariantCulture);
-                }
-                else
-                {
-                    text = value.ToString();
-                }
-                node.SetValue(field.Name, text, true);
+                node.SetValue(field.Name, Convert.ToString(field.GetValue(this), CultureInfo.InvariantCulture), true);
             }
         }
 

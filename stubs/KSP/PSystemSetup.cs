@@ -93,14 +93,11 @@ public class PSystemSetup : MonoBehaviour
             if (point == null)
             {
                 GameObject go = new GameObject("Runway spawn point");
-                if (owner != null)
-                {
-                    go.transform.SetParent(owner.transform, false);
-                }
+                go.transform.SetParent(owner.transform, false);
                 point = go.transform;
             }
             Vector3d world = home.GetWorldSurfacePosition(RunwayLatitude, RunwayLongitude, 0.0);
-            point.position = new Vector3((float)world.x, (float)world.y, (float)world.z);
+            point.position = world;
             return point;
         }
     }

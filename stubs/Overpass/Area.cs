@@ -34,14 +34,21 @@ namespace OverpassStandIn
             return lat >= South && lat <= North && lon >= West && lon <= East;
         }
 
-        /// <summary>True when a point of the way lies in the box or one of its segments crosses it.</summary>
-        public bool Intersects(AreaWay w)
+        /// <summary>True when a point of the way lies in the box.</summary>
+        public bool ContainsAnyPoint(AreaWay w)
         {
-            if (w.MaxLat < South || w.MinLat > North || w.MaxLon < West || w.MinLon > East) return false;
             for (int i = 0; i < w.Points.Count; i++)
             {
                 if (Contains(w.Points[i][0], w.Points[i][1])) return true;
             }
+            return false;
+        }
+
+        /// <summary>True when a point of the way lies in the box or one of its segments crosses it.</summary>
+        public bool Intersects(AreaWay w)
+        {
+            if (w.MaxLat < South || w.MinLat > North || w.MaxLon < West || w.MinLon > East) return false;
+            if (ContainsAnyPoint(w)) return true;
             for (int i = 0; i + 1 < w.Points.Count; i++)
             {
                 if (SegmentCrosses(w.Points[i], w.Points[i + 1])) return true;

@@ -122,9 +122,7 @@ namespace OverpassStandIn
             SortedDictionary<long, double[]> nodes = new SortedDictionary<long, double[]>();
             foreach (AreaWay w in ways)
             {
-                bool inBox = false;
-                foreach (double[] p in w.Points) inBox |= box.Contains(p[0], p[1]);
-                if (!inBox) continue;
+                if (!box.ContainsAnyPoint(w)) continue;
                 found.Add(w);
                 for (int i = 0; i < w.Points.Count; i++) nodes[w.NodeIds[i]] = w.Points[i];
             }
